@@ -1,0 +1,7 @@
+namespace Galvira.BrinoFen
+{
+	///////////////////////////////////////////////////////////////////////////
+	// delegate SMRecvSmsEventHandler
+
+	delegate bool SMRecvSmsEventHandler(string sSmsSourceAddress, string sSmsBody);
+}
