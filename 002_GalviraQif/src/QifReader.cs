@@ -181,6 +181,52 @@ namespace Galvira.Qif
 
 			return dAmount;
 		}
+
+		/// <summary>
+		/// Reads a date in the form QifWriter.FormatDate writes for DateFormat: month first
+		/// ("M.d.yy") or, for MSMoney, day first ("d/M'yy"). The separators '.', '/', '\'' and '-'
+		/// are all accepted, and so are blank padding and 2- or 4-digit years.
+		/// </summary>
+		internal DateTime ParseDate(string? sDate)
+		{
+			if (sDate == null)
+			{
+				throw new QifException();
+			}
+
+			string[] vsParts = sDate.Split('.', '/', '\'', '-');
+			if (vsParts.Length != 3)
+			{
+				throw new QifException();
+			}
+
+			int[] vnParts = new int[3];
+			for (int i = 0; i < 3; i++)
+			{
+				string sPart = vsParts[i].Trim();
+				if (sPart.Length == 0 || sPart.Length > 4 || !int.TryParse(sPart, System.Globalization.NumberStyles.None, null, out vnParts[i]))
+				{
+					throw new QifException();
+				}
+			}
+
+			int nMonth = vnParts[0], nDay = vnParts[1], nYear = vnParts[2];
+			if (m_nDateFormat == QifDateFormat.MSMoney)
+			{
+				nDay = vnParts[0];
+				nMonth = vnParts[1];
+			}
+			if (vsParts[2].Trim().Length <= 2)
+			{
+				nYear = System.Globalization.CultureInfo.InvariantCulture.Calendar.ToFourDigitYear(nYear);
+			}
+
+			if (nMonth < 1 || nMonth > 12 || nDay < 1 || nYear < 1 || nYear > 9999 || nDay > DateTime.DaysInMonth(nYear, nMonth))
+			{
+				throw new QifException();
+			}
+			return new DateTime(nYear, nMonth, nDay);
+		}
 		#endregion
 
 		#region private methods
