@@ -28,6 +28,8 @@ public enum FinDialogType
 	KeyBlock						= 0x0200,
 	KeyBlockAnon					= 0x0400,
 	AnyEncrypted					= Standard | SyncCustSysID | SyncMsgNo | SyncSigID | KeyChange | InitUserKey | KeyBlock,
+	AnySigned						= Standard | SyncCustSysID | SyncMsgNo | SyncSigID | KeyChange | InitUserKey | KeyBlock,
+	CreateSystemId_SkipSynchronisation	= SyncCustSysID,
 }
 
 
@@ -38,7 +40,8 @@ public enum FinDialogState
 {
 	Idle							= 0,
 	Online							= 1,
-	Disposed						= 2
+	Disposed						= 2,
+	OK								= Online
 }
 
 
@@ -87,7 +90,10 @@ public enum FinCommService
 	Null							= 0,
 	BtxFif							= 1,
 	TcpIp							= 2,
-	Https							= 3
+	Https							= 3,
+	None							= Null,
+	HTTP							= TcpIp,
+	HTTPS							= Https
 }
 
 
@@ -112,7 +118,12 @@ public enum FinCommServiceExceptionCode
 	ConnectFailure					= 2,
 	ConnectionClosed				= 3,
 	ProtocolError					= 4,
-	Timeout							= 5
+	Timeout							= 5,
+	CompressError					= 6,
+	DecompressError					= 7,
+	ConnectionBroken				= ConnectionClosed,
+	RequestError					= ProtocolError,
+	RequestTimeout					= Timeout
 }
 	#endregion // Communication Service Constants
 
@@ -151,7 +162,12 @@ public enum FinAuthenticateResult
 	MustChangePassphrase			= -13,
 	UserNameRequired				= -14,
 	AuthenticateSecureNotSupported	= -15,
-	Cancelled						= -16
+	Cancelled						= -16,
+	OK								= Success,
+	OKAY							= Success,
+	DeviceError						= MediaBlocked,
+	KeyWrongPassword				= WrongPassphrase,
+	KeyNoPassword					= NoPassphrase
 }
 
 
@@ -164,6 +180,8 @@ public enum FinMessageBankSignature
 	BankKeyNotFound					= 4,
 	VerifyFailed					= 5,
 	DummySignature					= 6,
+	VerifyOk						= Verified,
+	VerifyOkNewKey					= TentativelyVerified,
 }
 
 public enum FinIntRemittCostBearer

@@ -471,6 +471,72 @@ namespace Galvira.FinTS
 			}
 		}
 
+		/// <summary>
+		/// Reads what <see cref="WriteXml"/> writes, in the same order.
+		/// </summary>
+		/// <seealso cref="FinPersist.ReadXml"/>
+		public override void ReadXml(XmlReader aXmlReader)
+		{
+			if(aXmlReader == null)
+			{
+				throw new ArgumentNullException();
+			}
+
+			_Clear();
+
+			if(aXmlReader.IsStartElement("OrderingCustAcct"))
+			{
+				m_aOrderingCustAcct = new FinAcct();
+				aXmlReader.ReadStartElement();
+				m_aOrderingCustAcct.ReadXml(aXmlReader);
+				aXmlReader.ReadEndElement();
+			}
+
+			_ReadText(aXmlReader, "OrderingCustName_AZV", m_aOrderingCustName);
+
+			if(aXmlReader.IsStartElement("PayeeAcct"))
+			{
+				m_aPayeeAcct = new FinAcct();
+				aXmlReader.ReadStartElement();
+				m_aPayeeAcct.ReadXml(aXmlReader);
+				aXmlReader.ReadEndElement();
+
+				if(aXmlReader.IsStartElement("Payee_IBAN"))
+				{
+					m_aPayeeAcct.IBAN = aXmlReader.ReadElementString();
+				}
+			}
+
+			_ReadText(aXmlReader, "Payee_InstName_AZV", m_aPayeeInstName);
+			_ReadText(aXmlReader, "PayeeName_AZV", m_aPayeeName);
+
+			if(aXmlReader.IsStartElement("Amount"))
+			{
+				aXmlReader.ReadStartElement();
+				decimal dValue = SwiftAmt.Parse(aXmlReader.ReadElementString("Value"));
+				m_tAmount = new SwiftAmt(dValue, aXmlReader.ReadElementString("Currency"));
+				aXmlReader.ReadEndElement();
+			}
+
+			if(aXmlReader.IsStartElement("CostBearer"))
+			{
+				m_nCostBearer = (FinIntRemittCostBearer)XmlConvert.ToInt32(aXmlReader.ReadElementString());
+			}
+
+			_ReadText(aXmlReader, "PaymtPurpose_AZV", m_aPaymtPurpose);
+		}
+
+		/// <summary>
+		/// Splits a packed text back into lines of at most MaxLineLength characters.
+		/// </summary>
+		private static void _ReadText(XmlReader aXmlReader, string sTag, SwiftTextLines aLines)
+		{
+			if(aXmlReader.IsStartElement(sTag))
+			{
+				aLines.AddText(aXmlReader.ReadElementString(), "\r\n", MaxLineLength, false);
+			}
+		}
+
 		#endregion
 
 		#region Class methods

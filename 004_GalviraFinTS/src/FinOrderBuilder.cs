@@ -237,7 +237,7 @@ namespace Galvira.FinTS
 
 
 			// Unknown still allows TAN security but does not force it.
-			TriBool eTan = aBankParamData.TanRequired(aOrderSegmentInfo.OrderSegmentType);
+			TriBool eTan = (TriBool)aBankParamData.TanRequired(aOrderSegmentInfo.OrderSegmentType);
 
 			switch (eTan)
 			{

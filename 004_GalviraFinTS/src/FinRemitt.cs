@@ -338,5 +338,64 @@ namespace Galvira.FinTS
 			if (m_sOrderID != null)
 				aXmlWriter.WriteElementString("OrderID", m_sOrderID);
 		}
+
+		public override void ReadXml(XmlReader aXmlReader)
+		{
+			if (aXmlReader == null)
+				throw new ArgumentNullException();
+
+			// Elements come in the order WriteXml writes them; the counterparty is Payee or Payer.
+			if (aXmlReader.IsStartElement("OrderingCustAcct"))
+				m_aOrderingCustAcct = _ReadAcct(aXmlReader);
+			if (aXmlReader.IsStartElement("PayeeAcct") || aXmlReader.IsStartElement("PayerAcct"))
+				m_aPayeePayerAcct = _ReadAcct(aXmlReader);
+			////
+			if (aXmlReader.IsStartElement("PayeeName_1") || aXmlReader.IsStartElement("PayerName_1"))
+				PayeePayerName1 = aXmlReader.ReadElementString();
+			if (aXmlReader.IsStartElement("PayeeName_2") || aXmlReader.IsStartElement("PayerName_2"))
+				PayeePayerName2 = aXmlReader.ReadElementString();
+			////
+			if (aXmlReader.IsStartElement("Amount"))
+			{
+				aXmlReader.ReadStartElement();
+				decimal dValue = SwiftAmt.Parse(aXmlReader.ReadElementString("Value"));
+				m_tAmount = new SwiftAmt(dValue, aXmlReader.ReadElementString("Currency"));
+				aXmlReader.ReadEndElement();
+			}
+			////
+			if (aXmlReader.IsStartElement("TextKey"))
+				TextKey = aXmlReader.ReadElementString();
+			if (aXmlReader.IsStartElement("TextKeyExt"))
+				TextKeyExt = aXmlReader.ReadElementString();
+			////
+			if (aXmlReader.IsStartElement("PaymtPurpose"))
+			{
+				System.Collections.ArrayList vsLines = new System.Collections.ArrayList();
+				if (aXmlReader.IsEmptyElement)
+					aXmlReader.Read();
+				else
+				{
+					aXmlReader.ReadStartElement();
+					while (aXmlReader.IsStartElement("PaymtPurposeLine"))
+						vsLines.Add(aXmlReader.ReadElementString());
+					aXmlReader.ReadEndElement();
+				}
+				PaymtPurpose = (string[])vsLines.ToArray(typeof(string));
+			}
+			////
+			if (aXmlReader.IsStartElement("ScheduledDate"))
+				m_tScheduledDate = SwiftDate.Parse(aXmlReader.ReadElementString(), SwiftDateFormat.Date);
+			if (aXmlReader.IsStartElement("OrderID"))
+				m_sOrderID = aXmlReader.ReadElementString();
+		}
+
+		private static FinAcct _ReadAcct(XmlReader aXmlReader)
+		{
+			FinAcct aAcct = new FinAcct();
+			aXmlReader.ReadStartElement();
+			aAcct.ReadXml(aXmlReader);
+			aXmlReader.ReadEndElement();
+			return aAcct;
+		}
 	}
 }

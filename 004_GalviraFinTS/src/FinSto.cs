@@ -361,5 +361,31 @@ namespace Galvira.FinTS
             aXmlWriter.WriteEndElement();
          }
       }
+
+      public override void ReadXml(XmlReader aXmlReader)
+      {
+         if (aXmlReader == null) {
+            throw new System.ArgumentNullException();
+         }
+         // Read in the order WriteXml writes; absent elements keep their defaults.
+         if (aXmlReader.IsStartElement("AnnualInterruption")) {
+            m_fAnnualInterruption = XmlConvert.ToBoolean(aXmlReader.ReadElementString());
+         }
+         if (aXmlReader.IsStartElement("Interruption_From")) {
+            m_tInterruptionFrom = SwiftDate.Parse(aXmlReader.ReadElementString(), SwiftDateFormat.ISO8601WithZero);
+         }
+         if (aXmlReader.IsStartElement("Interruption_To")) {
+            m_tInterruptionTo = SwiftDate.Parse(aXmlReader.ReadElementString(), SwiftDateFormat.ISO8601WithZero);
+         }
+         if (aXmlReader.IsStartElement("PaymtSkipped_No")) {
+            m_nPaymtSkippedNo = XmlConvert.ToInt32(aXmlReader.ReadElementString());
+         }
+         if (aXmlReader.IsStartElement("DifferingAmt")) {
+            aXmlReader.ReadStartElement();
+            decimal dValue = SwiftAmt.Parse(aXmlReader.ReadElementString("Value"));
+            m_tDifferingAmt = new SwiftAmt(dValue, aXmlReader.ReadElementString("Currency"));
+            aXmlReader.ReadEndElement();
+         }
+      }
    }
 }

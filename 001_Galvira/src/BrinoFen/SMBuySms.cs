@@ -126,7 +126,7 @@ namespace Galvira.BrinoFen
 			{
 				try
 				{
-					aSmsHandle.Open(Galvira.Sms.SmsMessageModes.Direct);
+					aSmsHandle.Open(Galvira.Sms.SmsMessageModes.Send);
 					aSmsHandle.Close();
 				}
 				catch(Exception)
@@ -190,8 +190,8 @@ namespace Galvira.BrinoFen
 			{
 				try
 				{
-					aSmsHandle.Open(Galvira.Sms.SmsMessageModes.Direct);
-					aSmsHandle.Send(Galvira.Sms.SmsMessageClass.Text, sSmsDestAddress, sSms);
+					aSmsHandle.Open(Galvira.Sms.SmsMessageModes.Send);
+					aSmsHandle.Send(Galvira.Sms.SmsMessageClass.Class1, sSmsDestAddress, sSms);
 					aSmsHandle.Close();
 				}
 				catch(Exception aException)

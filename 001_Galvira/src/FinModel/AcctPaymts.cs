@@ -104,8 +104,8 @@ namespace Galvira.FinModel
                     aPaymt.OutboxID = null;
                     switch ( aPaymt.State & AcctPaymtState.All )
                     {
-                        case AcctPaymtState.Normal :
-                        case AcctPaymtState.Auto :
+                        case AcctPaymtState.Local :
+                        case AcctPaymtState.BankRemitt :
                             break;
 
                         case AcctPaymtState.OutboxRemitt :
@@ -127,8 +127,8 @@ namespace Galvira.FinModel
                     // remittances and a sent cancellation drops the payment entirely.
                     switch ( aPaymt.State & AcctPaymtState.All )
                     {
-                        case AcctPaymtState.Normal :
-                        case AcctPaymtState.Auto :
+                        case AcctPaymtState.Local :
+                        case AcctPaymtState.BankRemitt :
                             break;
 
                         case AcctPaymtState.OutboxRemitt :

@@ -113,7 +113,7 @@ namespace Galvira.FinModel
                 return; // not our order
             }
 
-            if (nNewOrderState == OrderState.Sent)
+            if (nNewOrderState == OrderState.Active)
             {
                 // Clear warning state
                 aSto.State = aSto.State & ~AcctStoState.Warning;

@@ -41,17 +41,17 @@ namespace Galvira.FinModel {
       default:
 	break;
       case ImportExportQifType.QuickenTransactions:
-	m_nDateFormat = QifDateFormat.Iso;
+	m_nDateFormat = QifDateFormat.Quicken2004;
 	Supports = ImportExportSupports.ImportStmt
 	    | ImportExportSupports.ExportStmt;
 	break;
       case ImportExportQifType.MSMoneyTransactions:
-	m_nDateFormat = QifDateFormat.CenturyYear;
+	m_nDateFormat = QifDateFormat.MSMoney;
 	Supports = ImportExportSupports.ImportStmt
 	    | ImportExportSupports.ExportStmt;
 	break;
       case ImportExportQifType.CashOrganizerTransactions:
-	m_nDateFormat = QifDateFormat.CenturyYear;
+	m_nDateFormat = QifDateFormat.MSMoney;
 	Supports = ImportExportSupports.ImportStmt
 	    | ImportExportSupports.ExportStmt;
 	break;
@@ -74,13 +74,13 @@ namespace Galvira.FinModel {
 	    //
 	    // Read the properties for the next transaction and its splits
 	    //
-	    if (aQifReader.Read() == QifReaderState.Eof) {  // All done
+	    if (aQifReader.Read() == QifReaderState.EndOfText) {  // All done
 	      break;
 	    }
 	    // Only complete transaction records are imported. Account, category and other records are
 	    // ignored.
-	    if ((aQifReader.State != QifReaderState.Done)
-		|| (aQifReader.DataType != QifDataType.Transaction)) {
+	    if ((aQifReader.State != QifReaderState.Item)
+		|| !(aQifReader.DataItem is QifTransaction)) {
 	      continue;
 	    }
 
@@ -117,7 +117,7 @@ namespace Galvira.FinModel {
 	QifTransaction aQifTrans = new QifTransaction();
 	StringBuilder sbMemo = new StringBuilder(14*27);
 
-	aQifWriter.WriteType(QifDataType.Transaction);
+	aQifWriter.WriteType(QifDataType.Bank);
 	foreach (AcctStmtEntry aStmtEntry in vEntries) {
 	  //
 	  // Build the memo from 14 lines with a maximum length of 27

@@ -387,6 +387,70 @@ namespace Galvira.FinModel {
 		} // OnWriteXml
 
 
+		protected override bool OnReadXml(XmlReader aXmlReader) {
+			// Mirrors OnWriteXml: the first six elements are always there, the rest optional in
+			// the same order. Empty elements stand for null.
+			_Clear();
+			aXmlReader.ReadStartElement("Acct");
+
+			m_sAcctName		= _ReadString(aXmlReader, "AcctName");
+			m_sCountryCode	= _ReadString(aXmlReader, "CountryCode");
+			m_sBankCode		= _ReadString(aXmlReader, "BankCode");
+			m_sAcctNo		= _ReadString(aXmlReader, "AcctNo");
+			m_sCurrency		= _ReadString(aXmlReader, "Currency");
+			string sIBAN	= _ReadString(aXmlReader, "IBAN");
+			if (sIBAN != null) {
+				m_aIBAN = new SwiftIBAN(sIBAN);
+			}
+
+			if (aXmlReader.IsStartElement("BIC")) {
+				m_sBIC = aXmlReader.ReadElementString();
+			}
+
+			if (aXmlReader.IsStartElement("AcctHolderName")) {
+				m_sAcctHolderName = aXmlReader.ReadElementString();
+			}
+
+			if (aXmlReader.IsStartElement("AcctDescription")) {
+				m_sAcctDescription = aXmlReader.ReadElementString();
+			}
+
+			if (aXmlReader.IsStartElement("ContactName")) {
+				m_sContactName = aXmlReader.ReadElementString();
+			}
+
+			if (aXmlReader.IsStartElement("BalanceAmount")) {
+				m_dBalanceAmount = SwiftAmt.Parse(aXmlReader.ReadElementString());
+				m_tBalanceDate = _ReadDate(aXmlReader, "BalanceDate");
+			}
+
+			if (aXmlReader.IsStartElement("PendingCount")) {
+				m_nPendingCount = XmlConvert.ToInt32(aXmlReader.ReadElementString());
+				m_dPendingAmount = SwiftAmt.Parse(aXmlReader.ReadElementString("PendingAmount"));
+				m_tPendingNextDate = _ReadDate(aXmlReader, "PendingNextDate");
+			}
+
+			if (aXmlReader.IsStartElement("StmtDate")) {
+				m_tStmtDate = _ReadDate(aXmlReader, "StmtDate");
+			}
+
+			aXmlReader.ReadEndElement();
+			return true;
+		} // OnReadXml
+
+
+		private static string _ReadString(XmlReader aXmlReader, string sName) {
+			string s = aXmlReader.ReadElementString(sName);
+			return (s == "") ? null : s;
+		} // _ReadString
+
+
+		private static SwiftDate _ReadDate(XmlReader aXmlReader, string sName) {
+			string s = _ReadString(aXmlReader, sName);
+			return (s == null) ? SwiftDate.NullDate : SwiftDate.Parse(s, SwiftDateFormat.Long);
+		} // _ReadDate
+
+
 		private void _Clear() {
 
 			m_sCountryCode		= null;

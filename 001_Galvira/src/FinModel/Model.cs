@@ -613,6 +613,25 @@ namespace Galvira.FinModel
 			}
 		}
 
+		// Reads back what _SaveCrypt writes; no file (or not 56 bytes) means no store yet.
+		private bool _LoadCrypt()
+		{
+			if (!File.Exists(m_sCryptPath))
+				return false;
+
+			byte[] vbData = File.ReadAllBytes(m_sCryptPath);
+			if (vbData.Length != 56)
+				return false;
+
+			m_vbPassHash = new byte[20];
+			Buffer.BlockCopy(vbData, 0, m_vbPassHash, 0, 20);
+			m_nAttempts = BitConverter.ToInt32(vbData, 20);
+			m_vbCrypt = new byte[24];
+			Buffer.BlockCopy(vbData, 24, m_vbCrypt, 0, 24);
+			m_tCreationDate = new DateTime(BitConverter.ToInt64(vbData, 48) ^ 3344425527670686609L);
+			return true;
+		}
+
 		private static byte[] _DecryptMyKey(byte[] vbCrypt, string sPassword)
 		{
 			byte[] vbCryptKey = _DeriveCryptKey(sPassword);

@@ -33,7 +33,7 @@ namespace Galvira.FinModel {
             : base( aParentContacts, aFactory )
         {
             m_aFinContact = aFinContact;
-            State = aFinContact.IsSynchronised ? OnlineContactState.Synchronised : OnlineContactState.Created;
+            State = aFinContact.IsSynchronised ? OnlineContactState.Ready : OnlineContactState.NeedSynchronisation;
         }
 
         internal FinContact FinContact
@@ -319,7 +319,7 @@ namespace Galvira.FinModel {
             _AddAllAccts                                ( vaAcctList );
 
             // This runs only if nothing above threw. An exception leaves State as it was.
-            State = m_aFinContact.IsSynchronised ? OnlineContactState.Synchronised : OnlineContactState.Created;
+            State = m_aFinContact.IsSynchronised ? OnlineContactState.Ready : OnlineContactState.NeedSynchronisation;
         }
 
         protected override bool OnConnect( IOnlineDocket aDocket, Acct aAcct )

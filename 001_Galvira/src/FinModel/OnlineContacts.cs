@@ -3,7 +3,7 @@ using Galvira.Swift;
 using Galvira.Gosub;
 using Galvira.FinTS;
 using Galvira.Sms;
-using Galvira.Sms.PocketPC;
+using Galvira.Sms;
 
 namespace Galvira.FinModel
 {

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using Galvira.Swift;
 using Galvira.Sms;
-using Galvira.Sms.PocketPC;
+using Galvira.Sms;
 using Galvira.LanteNo;
 using Galvira.FinTS;
 using Galvira.Gosub;

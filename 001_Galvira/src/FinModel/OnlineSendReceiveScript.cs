@@ -287,7 +287,7 @@ namespace Galvira.FinModel
 
             // An order error still counts as going on, so later orders are sent; only Disconnect
             // or Abort, or any other result, stops the run.
-            return nOrderResult == OnlineContactResult.OK || nOrderResult == OnlineContactResult.Error;
+            return nOrderResult == OnlineContactResult.Success || nOrderResult == OnlineContactResult.Error;
         }
 
         private bool _DownloadStatement(OnlineContact aContact, Acct aAcct)
@@ -371,7 +371,7 @@ namespace Galvira.FinModel
             {
                 return false;
             }
-            else if (nStatementResult == OnlineContactResult.OK)
+            else if (nStatementResult == OnlineContactResult.Success)
             {
                 // 3. Merge
                 if (aStatement != null)
@@ -428,7 +428,7 @@ namespace Galvira.FinModel
             {
                 return false;
             }
-            else if (nBalanceResult == OnlineContactResult.OK && aBalance != null)
+            else if (nBalanceResult == OnlineContactResult.Success && aBalance != null)
             {
                 aAcct.BalanceAmount = aBalance.DecValue;
                 aAcct.BalanceDate = aBalance.Date;
@@ -448,12 +448,12 @@ namespace Galvira.FinModel
             {
                 return false;
             }
-            else if (nStandingOrderResult == OnlineContactResult.OK)
+            else if (nStandingOrderResult == OnlineContactResult.Success)
             {
                 AcctStos aAcctStos = aAcct.Stos;
                 // Bank and Aux1 entries are swapped for the new list wholesale; entries in other
                 // states are kept.
-                aAcctStos.Clear(AcctStoState.Bank | AcctStoState.Aux1);
+                aAcctStos.Clear(AcctStoState.Bank | AcctStoState.Null);
 
                 if (aStos != null)
                 {
@@ -478,7 +478,7 @@ namespace Galvira.FinModel
             {
                 return false;
             }
-            else if (nPostdatedRemittResult == OnlineContactResult.OK)
+            else if (nPostdatedRemittResult == OnlineContactResult.Success)
             {
                 AcctPaymts aAcctPaymts = aAcct.Paymts;
                 // Only OK replaces the stored postdated remittances; a null array just clears

@@ -348,6 +348,68 @@ namespace Galvira.FinModel
         }
 
         /// <summary>
+        /// Read .xml element, in the order WriteXml writes it.
+        /// </summary>
+        internal void ReadXml(XmlReader aXmlReader)
+        {
+            aXmlReader.ReadStartElement("Order");
+
+            string sIBAN = aXmlReader.ReadElementString("OrderAcctIBAN");
+            m_aOrderAcctIBAN = (sIBAN.Length == 0) ? SwiftIBAN.NullIBAN : new SwiftIBAN(sIBAN);
+            m_tEntryDate = SwiftDate.Parse(aXmlReader.ReadElementString("EntryDate"), SwiftDateFormat.Default);
+            m_tEntryTime = SwiftTime.Parse(aXmlReader.ReadElementString("EntryTime"));
+            m_nState = (OrderState) XmlConvert.ToInt32(aXmlReader.ReadElementString("State"));
+            m_sOrderText = aXmlReader.ReadElementString("OrderText");
+            if (aXmlReader.IsStartElement("OrderAmount"))
+            {
+                m_dOrderAmount = SwiftAmt.Parse(aXmlReader.ReadElementString());
+            }
+
+            aXmlReader.ReadStartElement("OrderData");
+            m_xmlOrderData = _ReadElement(aXmlReader);
+            aXmlReader.ReadEndElement();
+
+            if (aXmlReader.IsStartElement("OutboxID"))
+            {
+                m_sOutboxID = aXmlReader.ReadElementString();
+            }
+
+            while (aXmlReader.IsStartElement("ResponseText"))
+            {
+                m_vsResponseTexts.Add(aXmlReader.ReadElementString());
+            }
+
+            if (aXmlReader.IsStartElement("ResponseData"))
+            {
+                aXmlReader.ReadStartElement();
+                m_xmlResponseData = _ReadElement(aXmlReader);
+                aXmlReader.ReadEndElement();
+            }
+
+            if (aXmlReader.IsStartElement("ExecutedDate"))
+            {
+                m_tExecutedDate = SwiftDate.Parse(aXmlReader.ReadElementString(), SwiftDateFormat.Default);
+                m_tExecutedTime = SwiftTime.Parse(aXmlReader.ReadElementString("ExecutedTime"));
+            }
+            if (aXmlReader.IsStartElement("OrderReference"))
+            {
+                m_sOrderReference = aXmlReader.ReadElementString();
+            }
+
+            aXmlReader.ReadEndElement();
+        }
+
+        // The element becomes the document element of its own XmlDocument, as the builders'
+        // elements are, so OwnerDocument can create siblings.
+        private static XmlElement _ReadElement(XmlReader aXmlReader)
+        {
+            XmlDocument aDoc = new XmlDocument();
+            XmlElement xmlElement = (XmlElement) aDoc.ReadNode(aXmlReader);
+            aDoc.AppendChild(xmlElement);
+            return xmlElement;
+        }
+
+        /// <summary>
         /// Write .xml element.
         /// </summary>
         internal void WriteXml(XmlWriter aXmlWriter)

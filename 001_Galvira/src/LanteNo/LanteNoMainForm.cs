@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Galvira.FinModel;
 using Galvira.Gosub;
-using Galvira.FinMatic;
 using Galvira.FinTS;
 using Galvira.Swift;
 
@@ -522,7 +521,7 @@ namespace Galvira.LanteNo
             if (m_aOnlineDocketForm == null) {
                 Cursor.Current = Cursors.WaitCursor;
                 try {
-                    LanteNoContactList aList = FinApplication.Model.Contacts;
+                    OnlineContacts aList = FinApplication.Model.Contacts;
                     m_aOnlineDocketForm = new OnlineDocketForm();
                 } finally {
                     Cursor.Current = Cursors.Default;
@@ -680,7 +679,7 @@ namespace Galvira.LanteNo
             // The payment is added to the account with a link to the outbox entry, so the outbox
             // item and the account's payment list stay paired. Both are saved at once.
             AcctPaymt aPaymt = new AcctPaymt(aRemitt, true);
-            aPaymt.State = fPostdated ? AcctPaymtState.OutboxSubmitPostdatedRemitt : 
+            aPaymt.State = fPostdated ? AcctPaymtState.OutboxPostdatedRemitt : 
               AcctPaymtState.OutboxRemitt;
             aPaymt.OutboxID = sOutboxID;
             m_aCurrentAcct.Paymts.Add(aPaymt);
@@ -760,7 +759,7 @@ namespace Galvira.LanteNo
                   Model.ToTitleCaps(aPaymt.PayeePayerName));
             }
 
-            aPaymt.State = fPostdated ? AcctPaymtState.OutboxSubmitPostdatedRemitt : 
+            aPaymt.State = fPostdated ? AcctPaymtState.OutboxPostdatedRemitt : 
               AcctPaymtState.OutboxRemitt;
             aPaymt.OutboxID = sOutboxID;
 

@@ -65,7 +65,7 @@ namespace Galvira.LanteNo
            
             // Must match the test in OnFillValues, which writes into m_vaResponseTextFormItems; if
             // only one side changed, the fill could index a missing or stale array.
-            if (m_aOrder.State != OrderState.Pending)
+            if (m_aOrder.State != OrderState.Active)
             {
                 aForm.AddItem(this.m_aResponseSubHeader);
                 aForm.AddItem(this.m_aExecutedDateTimeFormItem);
@@ -106,7 +106,7 @@ namespace Galvira.LanteNo
             + " " + m_aOrder.EntryTime.ToString(true);
             this.m_aStateFormItem.Text = m_aOrder.StateText;
 
-            if (m_aOrder.State != OrderState.Pending)
+            if (m_aOrder.State != OrderState.Active)
             {
                 if (m_aOrder.ExecutedDate.IsNull)
                 {

@@ -34,7 +34,7 @@ namespace Galvira.LanteNo
         #endregion
 
         #region Constructors
-        internal PaymtForm() : base(Galvira.LanteNo.Txt.Get("PaymtForm_Header"), null, false)
+        internal PaymtForm() : base(Txt.Get("PaymtForm_Header"), null, false)
         {
             m_aDateFormItem = new Galvira.Gosub.GosubFormItem();
             m_aExpenseIncomeFormItem = new Galvira.Gosub.GosubFormItem();
@@ -48,18 +48,18 @@ namespace Galvira.LanteNo
             m_aPaymtPurpose1FormItem = new Galvira.Gosub.GosubFormItem();
             m_aPaymtPurpose2FormItem = new Galvira.Gosub.GosubFormItem();
 
-            m_aDateFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_DateLabel");
+            m_aDateFormItem.Label = Txt.Get("PaymtForm_DateLabel");
             m_aDateFormItem.Mandatory = true;
             m_aDateFormItem.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxDate;
 
-            m_aExpenseIncomeFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_ExpenseIncomeLabel");
+            m_aExpenseIncomeFormItem.Label = Txt.Get("PaymtForm_ExpenseIncomeLabel");
             m_aExpenseIncomeFormItem.Mandatory = true;
             m_aExpenseIncomeFormItem.ItemType = Galvira.Gosub.GosubFormItemType.ComboBoxItem;
             // Index 0 is expense and 1 is income; OnFillValues and OnFormOK both rely on this
             // order.
             m_aExpenseIncomeFormItem.DropDownTexts = new string[] { Galvira.FinModel.Category.ExpenseName, Galvira.FinModel.Category.IncomeName };
 
-            m_aAmountFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_AmountLabel");
+            m_aAmountFormItem.Label = Txt.Get("PaymtForm_AmountLabel");
             m_aAmountFormItem.Mandatory = true;
             // Fifteen characters including separators with at most two decimals, so the text
             // parsed in OnFormOK has cent precision at most.
@@ -67,32 +67,32 @@ namespace Galvira.LanteNo
             m_aAmountFormItem.MaxDecimalPlaces = 2;
             m_aAmountFormItem.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxDecimal;
 
-            m_aFlagsFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_FlagsLabel");
+            m_aFlagsFormItem.Label = Txt.Get("PaymtForm_FlagsLabel");
             m_aFlagsFormItem.ItemType = Galvira.Gosub.GosubFormItemType.ComboBoxItem;
             m_aFlagsFormItem.Mandatory = true;
             // Index 0 means no reminder and 1 means reminder, matching the switch in OnFormOK.
-            m_aFlagsFormItem.DropDownTexts = new string[] { Galvira.LanteNo.Txt.Get("PaymtForm_NoReminderFlag"),
-                                                            Galvira.LanteNo.Txt.Get("PaymtForm_ReminderFlag") };
+            m_aFlagsFormItem.DropDownTexts = new string[] { Txt.Get("PaymtForm_NoReminderFlag"),
+                                                            Txt.Get("PaymtForm_ReminderFlag") };
 
-            m_aPayeePayerSubHeader.Label = Galvira.LanteNo.Txt.Get("PaymtForm_PayeePayerSubHeader");
+            m_aPayeePayerSubHeader.Label = Txt.Get("PaymtForm_PayeePayerSubHeader");
             m_aPayeePayerSubHeader.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxSubHeader;
-            m_aPayeePayerNameFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_PayeePayerNameLabel");
+            m_aPayeePayerNameFormItem.Label = Txt.Get("PaymtForm_PayeePayerNameLabel");
             m_aPayeePayerNameFormItem.MaxLength = 54;
             m_aPayeePayerNameFormItem.ItemCase = Galvira.Gosub.GosubFormItemCase.FirstUpper;
             m_aPayeePayerNameFormItem.DropDownTexts = FinApplication.Model.Payees.PayeeNames;
             // This item holds the account number but is labelled with the bank code text, and the
             // next item the other way round; the Text values filled and saved go by field, not by
             // label.
-            m_aPayeePayerAcctNoFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_PayeePayerBankCodeLabel");
+            m_aPayeePayerAcctNoFormItem.Label = Txt.Get("PaymtForm_PayeePayerBankCodeLabel");
             m_aPayeePayerAcctNoFormItem.MaxLength = 30;
             m_aPayeePayerAcctNoFormItem.DropDownTexts = FinApplication.Model.Memos.AcctNoMemo;
-            m_aPayeePayerBankCodeFormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_PayeePayerAcctNoLabel");
+            m_aPayeePayerBankCodeFormItem.Label = Txt.Get("PaymtForm_PayeePayerAcctNoLabel");
             m_aPayeePayerBankCodeFormItem.MaxLength = 30;
             m_aPayeePayerBankCodeFormItem.DropDownTexts = FinApplication.Model.Memos.BankCodeMemo;
 
-            m_aEntryInfoSubHeader.Label = Galvira.LanteNo.Txt.Get("PaymtForm_EntryInfoSubHeader");
+            m_aEntryInfoSubHeader.Label = Txt.Get("PaymtForm_EntryInfoSubHeader");
             m_aEntryInfoSubHeader.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxSubHeader;
-            m_aPaymtPurpose1FormItem.Label = Galvira.LanteNo.Txt.Get("PaymtForm_PaymtPurposeLabel");
+            m_aPaymtPurpose1FormItem.Label = Txt.Get("PaymtForm_PaymtPurposeLabel");
             // Each purpose line is capped at 27 characters and two lines are offered.
             m_aPaymtPurpose1FormItem.MaxLength = 27;
             m_aPaymtPurpose1FormItem.ItemCase = Galvira.Gosub.GosubFormItemCase.AllFirstUpper;

@@ -35,7 +35,7 @@ namespace Galvira.LanteNo
         #endregion
 
         #region Constructors
-        internal ReclassForm(LanteNoMainForm aMainForm) : base(Galvira.LanteNo.Txt.Get("ReclassForm_Header"), null, false)
+        internal ReclassForm(LanteNoMainForm aMainForm) : base(Txt.Get("ReclassForm_Header"), null, false)
         {
             m_aMainForm = aMainForm;
 
@@ -46,23 +46,23 @@ namespace Galvira.LanteNo
             m_aPurposeSubHeader = new Galvira.Gosub.GosubFormItem();
             m_aPaymtPurposeFormItem = new Galvira.Gosub.GosubFormItem();
 
-            m_aOrderingAcctFormItem.Label = Galvira.LanteNo.Txt.Get("ReclassForm_OrderingAcctLabel");
+            m_aOrderingAcctFormItem.Label = Txt.Get("ReclassForm_OrderingAcctLabel");
             m_aOrderingAcctFormItem.Mandatory = true;
             m_aOrderingAcctFormItem.ItemType = Galvira.Gosub.GosubFormItemType.ComboBoxItem;
 
-            m_aDestinationAcctFormItem.Label = Galvira.LanteNo.Txt.Get("ReclassForm_DestinationAcctLabel");
+            m_aDestinationAcctFormItem.Label = Txt.Get("ReclassForm_DestinationAcctLabel");
             m_aDestinationAcctFormItem.Mandatory = true;
             m_aDestinationAcctFormItem.ItemType = Galvira.Gosub.GosubFormItemType.ComboBoxItem;
 
-            m_aAmountSubHeader.Label = Galvira.LanteNo.Txt.Get("ReclassForm_AmountSubHeader");
+            m_aAmountSubHeader.Label = Txt.Get("ReclassForm_AmountSubHeader");
             m_aAmountSubHeader.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxSubHeader;
-            m_aAmountFormItem.Label = Galvira.LanteNo.Txt.Get("ReclassForm_AmountLabel");
+            m_aAmountFormItem.Label = Txt.Get("ReclassForm_AmountLabel");
             m_aAmountFormItem.Mandatory = true;
             m_aAmountFormItem.MaxLength = 15;
             m_aAmountFormItem.MaxDecimalPlaces = 2;
             m_aAmountFormItem.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxDecimal;
 
-            m_aPurposeSubHeader.Label = Galvira.LanteNo.Txt.Get("ReclassForm_PurposeSubHeader");
+            m_aPurposeSubHeader.Label = Txt.Get("ReclassForm_PurposeSubHeader");
             m_aPurposeSubHeader.ItemType = Galvira.Gosub.GosubFormItemType.TextBoxSubHeader;
             m_aPaymtPurposeFormItem.MaxLength = 27;
             m_aPaymtPurposeFormItem.ItemCase = Galvira.Gosub.GosubFormItemCase.AllFirstUpper;
@@ -112,7 +112,7 @@ namespace Galvira.LanteNo
 
             // The purpose defaults to the form header text, so a transfer always has a purpose
             // unless the user clears it.
-            m_aPaymtPurposeFormItem.Text = Galvira.LanteNo.Txt.Get("ReclassForm_Header");
+            m_aPaymtPurposeFormItem.Text = Txt.Get("ReclassForm_Header");
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Collections;
 using Galvira.Gosub;
 using Galvira.Swift;
 using Galvira.FinModel;
-using Galvira.Sms.PocketPC;
+using Galvira.Sms;
 
 namespace Galvira.LanteNo
 {

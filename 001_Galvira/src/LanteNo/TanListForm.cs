@@ -4,7 +4,7 @@ using System.ComponentModel;
 
 using Galvira.Gosub;
 using Galvira.FinModel;
-using Galvira.Sms.PocketPC;
+using Galvira.Sms;
 
 namespace Galvira.LanteNo
 {

@@ -4,7 +4,7 @@ using System.Drawing;
 
 using Galvira.Gosub;
 using Galvira.FinModel;
-using Galvira.Sms.PocketPC;
+using Galvira.Sms;
 
 namespace Galvira.LanteNo
 {

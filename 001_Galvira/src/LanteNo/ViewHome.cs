@@ -386,7 +386,7 @@ namespace Galvira.LanteNo
     {
       if (m_aSelectedAcct != null)
       {
-        FinModelOptions aOptions = FinApplication.Model.Options;
+        Options aOptions = FinApplication.Model.Options;
 
         // Uses the flags from the user's options, whereas the balance commands request balances
         // only.
@@ -401,7 +401,7 @@ namespace Galvira.LanteNo
 
     private void RecvAllMenuItem_Click(object sender, System.EventArgs e)
     {
-      FinModelOptions aOptions = FinApplication.Model.Options;
+      Options aOptions = FinApplication.Model.Options;
 
       Controller.SendReceive(null, aOptions.SendReceiveFlags,
         Txt.Get("ViewHome_RecvAll"));

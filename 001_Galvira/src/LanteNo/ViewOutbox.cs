@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Collections;
 using Galvira.Gosub;
 using Galvira.FinModel;
-using Galvira.SmartDevice.UI;
+using Galvira.Gosub;
 
 namespace Galvira.LanteNo
 {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Collections;
 using Galvira.Gosub;
 using Galvira.FinModel;
-using Galvira.SmartDevice.UI;
+using Galvira.Gosub;
 using System.Drawing;
 
 namespace Galvira.LanteNo

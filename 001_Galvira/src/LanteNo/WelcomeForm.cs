@@ -10,11 +10,9 @@ using Microsoft.WindowsCE.Forms;
 using Galvira.Gosub;
 using Galvira.FinLicense;
 using Galvira.FinModel;
-using Galvira.FinLib;
 using Galvira.LanteNo;
 using Galvira.FinTS;
 using Galvira.FinTS.Banks;
-using Galvira.FinTS.External;
 
 namespace Galvira.LanteNo
 {
