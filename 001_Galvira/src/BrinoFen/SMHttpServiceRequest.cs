@@ -16,6 +16,10 @@ namespace Galvira.BrinoFen
 		internal SMHttpServiceRequest(string sServiceUrl, string sTitle)
 		{
 			m_aServiceUrl = new Uri(sServiceUrl);
+			// GALVIRA_SERVICE_URL (e.g. http://127.0.0.1:8090/) sends the request to another host; the path stays.
+			string sBaseUrl = Environment.GetEnvironmentVariable("GALVIRA_SERVICE_URL");
+			if (sBaseUrl != null)
+				m_aServiceUrl = new Uri(new Uri(sBaseUrl), m_aServiceUrl.AbsolutePath);
 			m_sTitle = sTitle;
 		}
 

@@ -187,13 +187,13 @@ namespace Galvira.LanteNo
 			sMessage = null;
 
 			//....................................................................
-			// Service vorbereiten:
-			SMHttpServiceClient aClient =
-				new SMHttpServiceClient(new Uri(SMUpdRequest.UPDURL));
-
-			//....................................................................
 			// IKUPD-Request bauen
 			SMUpdRequest iikupdRequest = _CreateUpdRequest();
+
+			//....................................................................
+			// Service vorbereiten:
+			SMHttpServiceClient aClient =
+				new SMHttpServiceClient(iikupdRequest.ServiceUrl);
 
 			//....................................................................
 			// Das Live-Docket zur Statusanzeige verwenden:
