@@ -79,7 +79,7 @@ namespace Galvira.FinTS
 
 				HttpWebRequest aRequest = (HttpWebRequest)WebRequest.Create(m_sCommAddress);
 				aRequest.Method = "POST";
-				aRequest.ContentType = "application/octet-stream";
+				aRequest.ContentType = "text/plain";
 				aRequest.Timeout = nTimeout;
 				aRequest.ReadWriteTimeout = nTimeout;
 				aRequest.ContentLength = aBody.Length;

@@ -14,8 +14,8 @@ namespace Galvira.FinTS
          }
          // Newest version first, paired with the FinTS version it belongs to.
          FinOrderSegmentInfo[] vOSI = {
-            new FinOrderSegmentInfo("HKLAS", "HILASS", 4, 300),
-            new FinOrderSegmentInfo("HKLAS", "HILASS", 3, 220),
+            new FinOrderSegmentInfo("HKLAS", "HILASS", 5, 300),
+            new FinOrderSegmentInfo("HKLAS", "HILASS", 4, 220),
             new FinOrderSegmentInfo("HKLAS", "HILASS", 2, 210),
             new FinOrderSegmentInfo("HKLAS", "HILASS", 2, 201)
          };

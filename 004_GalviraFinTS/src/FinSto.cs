@@ -355,7 +355,7 @@ namespace Galvira.FinTS
          }
          if (!m_tDifferingAmt.IsNull) {
             aXmlWriter.WriteStartElement("DifferingAmt");
-            // Written with a decimal comma and 2 decimals. No ReadXml is shown for this class.
+            // Written with a decimal comma and 2 decimals.
             aXmlWriter.WriteElementString("Value", SwiftAmt.Format(m_tDifferingAmt.Value, ',', 2));
             aXmlWriter.WriteElementString("Currency", m_tDifferingAmt.Currency);
             aXmlWriter.WriteEndElement();

@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Text;
+using System.Threading;
+using Galvira.FinTS;
 using Galvira.SmartCard;
 using Xunit;
 
@@ -112,6 +116,63 @@ namespace Galvira.Tests
 			byte[] vbBlank = Encoding.ASCII.GetBytes(new string(' ', 16));
 			aPin = new CardPinControl(new CardCommandAPDU(0x00, 0x24, 0, 0x90, vbBlank), CardPinEncoding.GnuG2, 0x00, 8);
 			Assert.Equal("0024009010" + "3132333420202020" + "3938373635202020", Hex(aPin.CreateCommand("1234", "98765").GetBytes()));
+		}
+
+		[Fact]
+		public void DdvCardInReaderStandIn()
+		{
+			// The reader stand-in: Debian's pcscd with its vpcd driver, and stubs/DdvCard as the card in it.
+			string sRoot = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(sRoot, "Galvira.sln")))
+				sRoot = Path.GetDirectoryName(sRoot);
+			string sCardExe = Path.Combine(sRoot, "stubs/DdvCard/bin/Debug/net48/DdvCard.exe");
+			Assert.True(File.Exists(sCardExe), sCardExe + " missing: build Galvira.sln");
+			string sCardFile = Path.GetTempFileName();
+			File.WriteAllText(sCardFile, "PIN=24680\nID=67250400001234\nBANK=Kartenbank;25040000;3;hbci.example.de;;280;karl\n");
+
+			Process aPcscd = null;
+			Process aCard = null;
+			try
+			{
+				if (FinSecurityMediaSmartCard.DetectSmartCardReaders() < 0)
+					aPcscd = Process.Start(new ProcessStartInfo("pcscd", "--foreground --critical") { UseShellExecute = false });
+				aCard = Process.Start(new ProcessStartInfo("mono", "\"" + sCardExe + "\" \"" + sCardFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+
+				string sID = null;
+				IFinSecurityMedia aMedia = null;
+				for (int nTry = 0; nTry < 50 && aMedia == null; nTry++)
+				{
+					Thread.Sleep(200);
+					aMedia = FinSecurityMediaSmartCard.DetectSmartCard(out sID);
+				}
+				Assert.IsType<FinSecurityMediaDDV>(aMedia);
+				Assert.Equal("67250400001234", sID);
+
+				Assert.Equal(FinAuthenticateResult.Success, aMedia.Select(sID));
+				Assert.Equal(FinAuthenticateResult.BadPassphrase, aMedia.Authenticate(null, "2468"));
+				Assert.Equal(FinAuthenticateResult.WrongPassphraseTwoTriesLeft, aMedia.Authenticate(null, "13579"));
+				Assert.Equal(FinSecurityMediaState.Selected, aMedia.State);
+				Assert.Equal(FinAuthenticateResult.Success, aMedia.Authenticate(null, "24680"));
+
+				FinContact aContact = aMedia.ObtainContact(0);
+				Assert.Equal("25040000", aContact.BankCode);
+				Assert.Equal("karl", aContact.UserID);
+				Assert.Equal("280", aContact.CountryCode);
+				Assert.Equal("Kartenbank", aContact["BankName"]);
+				Assert.Equal(FinCommService.Https, aContact.CommService);
+				Assert.Equal("hbci.example.de", aContact.CommAddress);
+				Assert.Null(aMedia.ObtainContact(1).BankCode);
+				aMedia.Release();
+			}
+			finally
+			{
+				if (aCard != null)
+					aCard.Kill();
+				// SIGTERM, so that pcscd removes its socket and can start again.
+				if (aPcscd != null)
+					Process.Start("kill", aPcscd.Id.ToString()).WaitForExit();
+				File.Delete(sCardFile);
+			}
 		}
 	}
 }

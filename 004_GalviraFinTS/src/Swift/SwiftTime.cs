@@ -45,6 +45,19 @@ namespace Galvira.Swift
 			return m_nTime.CompareTo(tOther.m_nTime);
 		}
 
+		public override bool Equals(object aOther)
+		{
+			return (aOther is SwiftTime) && ((SwiftTime)aOther).m_nTime == m_nTime;
+		}
+
+		public override int GetHashCode()
+		{
+			return m_nTime;
+		}
+
+		public static bool operator ==(SwiftTime t1, SwiftTime t2) { return t1.m_nTime == t2.m_nTime; }
+		public static bool operator !=(SwiftTime t1, SwiftTime t2) { return t1.m_nTime != t2.m_nTime; }
+
 		/// <summary>
 		/// true gives HH:mm:ss, false HHmmss; the null time gives an empty string.
 		/// </summary>
