@@ -29,7 +29,7 @@ internal class FinApplication
         m_sCaption = aAssemblyInfo.Name;
         // CodeBase gives the directory of the running assembly, which is where Branding.xml,
         // Branding.lic and the .wav sounds are looked up.
-        m_sAppPath = Path.GetDirectoryName(aAssemblyInfo.CodeBase);
+        m_sAppPath = Path.GetDirectoryName(new Uri(aAssemblyInfo.CodeBase).LocalPath);
     }
 
 
@@ -273,14 +273,14 @@ internal class FinApplication
     _GetErrorFilename()
     {
         // Before branding is loaded, or if it sets no base name, errors go to the fixed default
-        // file in the device root.
+        // file beside the program (the device root on the Pocket PC).
         if (g_aSingleton.m_aOEM != null && g_aSingleton.m_aOEM.AppBaseName != null)
         {
-            return "\\" + g_aSingleton.m_aOEM.AppBaseName + "Error.txt";
+            return Path.Combine(g_aSingleton.m_sAppPath, g_aSingleton.m_aOEM.AppBaseName + "Error.txt");
         }
         else
         {
-            return @"\LanteNoError.txt";
+            return Path.Combine(g_aSingleton.m_sAppPath, "LanteNoError.txt");
         }
     }
 
@@ -298,6 +298,7 @@ internal class FinApplication
 
     // Main Entry point
 
+    [STAThread]
     static void Main()
     {
         try

@@ -26,8 +26,8 @@ internal abstract class LayoutForm : Form
     #region Constructor
 
     /// <summary>
-    /// With fFollowSIP false no input panel is created, so layout always uses the form's own Width
-    /// and Height.
+    /// With fFollowSIP false no input panel is created, so layout always uses the form's own client
+    /// size.
     /// </summary>
     internal LayoutForm(bool fFollowSIP)
     {
@@ -108,6 +108,14 @@ internal abstract class LayoutForm : Form
         base.OnResize(e);
     }
 
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        // Without a window manager (Xvfb) a shown form is never activated, so lay out here too.
+        if (Visible)
+            _CheckLayout();
+        base.OnVisibleChanged(e);
+    }
+
     protected override void OnActivated(EventArgs e)
     {
         if (m_aInputPanel != null)
@@ -131,6 +139,34 @@ internal abstract class LayoutForm : Form
         base.OnDeactivate(e);
     }
 
+    protected override void OnControlAdded(ControlEventArgs e)
+    {
+        // On the device a ToolBar sits in the menu bar; on a desktop it docks inside the client
+        // area, so it goes below the layout, which keeps the full height.
+        if (e.Control is ToolBar)
+            e.Control.Dock = DockStyle.Bottom;
+        base.OnControlAdded(e);
+    }
+
+    protected override void OnHandleCreated(EventArgs e)
+    {
+        // The layouts assume a Pocket PC screen: 240 pixels wide, 268 high between title and
+        // menu bar; sized once menu and toolbar are set.
+        ClientSize = new Size(240, 268 + _GetToolBarHeight());
+        base.OnHandleCreated(e);
+    }
+
+    private int _GetToolBarHeight()
+    {
+        int nHeight = 0;
+        foreach (Control aControl in Controls)
+        {
+            if (aControl is ToolBar)
+                nHeight += aControl.Height;
+        }
+        return nHeight;
+    }
+
     private void _CheckLayout()
     {
         // Also stops re-entry: the count is raised around OnLayout, so any resize caused by
@@ -150,8 +186,8 @@ internal abstract class LayoutForm : Form
         }
         else
         {
-            nWidth = Width;
-            nHeight = Height;
+            nWidth = ClientSize.Width;
+            nHeight = ClientSize.Height - _GetToolBarHeight();
         }
 
         // The first check always lays out unless the size is 0 x 0, because the stored size starts

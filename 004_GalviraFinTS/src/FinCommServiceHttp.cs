@@ -99,7 +99,7 @@ namespace Galvira.FinTS
 			catch (WebException x)
 			{
 				throw new FinCommServiceException((x.Status == WebExceptionStatus.Timeout) ?
-					FinCommServiceExceptionCode.RequestTimeout : FinCommServiceExceptionCode.RequestError,
+					FinCommServiceExceptionCode.Timeout : FinCommServiceExceptionCode.ProtocolError,
 					"HTTP Error", x);
 			}
 			catch (IOException x)

@@ -29,7 +29,6 @@ public enum FinDialogType
 	KeyBlockAnon					= 0x0400,
 	AnyEncrypted					= Standard | SyncCustSysID | SyncMsgNo | SyncSigID | KeyChange | InitUserKey | KeyBlock,
 	AnySigned						= Standard | SyncCustSysID | SyncMsgNo | SyncSigID | KeyChange | InitUserKey | KeyBlock,
-	CreateSystemId_SkipSynchronisation	= SyncCustSysID,
 }
 
 
@@ -40,8 +39,7 @@ public enum FinDialogState
 {
 	Idle							= 0,
 	Online							= 1,
-	Disposed						= 2,
-	OK								= Online
+	Disposed						= 2
 }
 
 
@@ -90,10 +88,7 @@ public enum FinCommService
 	Null							= 0,
 	BtxFif							= 1,
 	TcpIp							= 2,
-	Https							= 3,
-	None							= Null,
-	HTTP							= TcpIp,
-	HTTPS							= Https
+	Https							= 3
 }
 
 
@@ -120,10 +115,7 @@ public enum FinCommServiceExceptionCode
 	ProtocolError					= 4,
 	Timeout							= 5,
 	CompressError					= 6,
-	DecompressError					= 7,
-	ConnectionBroken				= ConnectionClosed,
-	RequestError					= ProtocolError,
-	RequestTimeout					= Timeout
+	DecompressError					= 7
 }
 	#endregion // Communication Service Constants
 
@@ -162,12 +154,7 @@ public enum FinAuthenticateResult
 	MustChangePassphrase			= -13,
 	UserNameRequired				= -14,
 	AuthenticateSecureNotSupported	= -15,
-	Cancelled						= -16,
-	OK								= Success,
-	OKAY							= Success,
-	DeviceError						= MediaBlocked,
-	KeyWrongPassword				= WrongPassphrase,
-	KeyNoPassword					= NoPassphrase
+	Cancelled						= -16
 }
 
 
@@ -180,8 +167,6 @@ public enum FinMessageBankSignature
 	BankKeyNotFound					= 4,
 	VerifyFailed					= 5,
 	DummySignature					= 6,
-	VerifyOk						= Verified,
-	VerifyOkNewKey					= TentativelyVerified,
 }
 
 public enum FinIntRemittCostBearer

@@ -18,8 +18,7 @@ public enum FinMessageState
 
 
 /// <summary>
-/// Outcome of FinMessage.EvaluateMessageResult.  The second names are those the program uses for the same
-/// outcome.
+/// Outcome of FinMessage.EvaluateMessageResult.
 /// </summary>
 public enum FinMessageResult
 {
@@ -34,14 +33,7 @@ public enum FinMessageResult
 	ErrorCustSysID					= 5,
 	ErrorPin						= 6,
 	/// <summary>HKVVB version error; the program retries with the other version.</summary>
-	ErrorProcPrepVersion			= 7,
-
-	Ok								= Success,
-	ErrorWrongPin					= ErrorPin,
-	ErrorMessageClientVersion		= ErrorProcPrepVersion,
-	ErrorJustSynchronised			= ErrorTanProcess,
-	ErrorCustSysIdUnknown			= ErrorCustSysID,
-	ErrorCustSysIdNeeded			= ErrorSignatureID
+	ErrorProcPrepVersion			= 7
 }
 
 
@@ -80,9 +72,7 @@ public enum FinOperationMode
 	ISO9796_2						= 17,
 	PKCS1							= 18,
 	/// <summary>999: retail MAC (DDV)</summary>
-	DDV								= 999,
-	DSMR							= ISO9796_1,
-	EncryptionOnly					= ZeroPad
+	DDV								= 999
 }
 
 
@@ -93,8 +83,7 @@ public enum FinStoTimeUnit
 {
 	None							= 0,
 	Month							= 'M',
-	Week							= 'W',
-	Weakday							= Week
+	Week							= 'W'
 }
 
 	#endregion // Message Constants
@@ -139,9 +128,7 @@ public enum FinSecurityExceptionCode
 	BadSessionKey					= 5,
 	IncompleteSecurityMedia			= 6,
 	OurKeyError						= 7,
-	BankKeyError					= 8,
-
-	IncompleteSecurity				= IncompleteSecurityMedia
+	BankKeyError					= 8
 }
 
 	#endregion // Exception Codes
@@ -174,9 +161,7 @@ public enum FinSecureKeyState
 	Revised							= 2,
 	Passive							= 3,
 	PendingRecheck					= 4,
-	Active							= 5,
-
-	NoKey							= Null
+	Active							= 5
 }
 
 
@@ -189,11 +174,7 @@ public enum FinSecurityMediaType
 	Pin								= 0,
 	KeyFile							= 1,
 	SmartCard						= 2,
-	Certgate						= 3,
-
-	AuthKeyFile						= KeyFile,
-	AuthCard						= SmartCard,
-	AuthCertGateCd					= Certgate
+	Certgate						= 3
 }
 
 

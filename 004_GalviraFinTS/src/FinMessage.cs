@@ -732,7 +732,7 @@ namespace Galvira.FinTS
 						throw(new FinSecurityException(FinSecurityExceptionCode.SignatureVerifyFailure, "Bank signature is invalid!"));
 					}
 
-					m_nBankSignature = fIsNewBankKey ? FinMessageBankSignature.VerifyOkNewKey : FinMessageBankSignature.VerifyOk;
+					m_nBankSignature = fIsNewBankKey ? FinMessageBankSignature.TentativelyVerified : FinMessageBankSignature.Verified;
 				}
 				else
 				{

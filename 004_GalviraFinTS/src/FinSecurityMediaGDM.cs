@@ -286,10 +286,10 @@ namespace Galvira.FinTS
 				case FinSecureKeyType.UserCipheringKey:
 				case FinSecureKeyType.BankCipheringKey:
 				case FinSecureKeyType.TempCipheringKey:
-					aResultKey.OperationMode = FinOperationMode.EncryptionOnly; 
+					aResultKey.OperationMode = FinOperationMode.ZeroPad; 
 					break;
 				default:
-					aResultKey.OperationMode = FinOperationMode.DSMR;
+					aResultKey.OperationMode = FinOperationMode.ISO9796_1;
 					break;
 			}
 			
@@ -527,10 +527,10 @@ namespace Galvira.FinTS
 				case FinSecureKeyType.UserCipheringKey:
 				case FinSecureKeyType.BankCipheringKey:
 				case FinSecureKeyType.TempCipheringKey:
-					aResultKey.OperationMode = FinOperationMode.EncryptionOnly; 
+					aResultKey.OperationMode = FinOperationMode.ZeroPad; 
 					break;
 				default:
-					aResultKey.OperationMode = FinOperationMode.DSMR;
+					aResultKey.OperationMode = FinOperationMode.ISO9796_1;
 					break;
 			}
 			

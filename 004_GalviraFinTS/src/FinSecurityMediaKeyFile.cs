@@ -422,7 +422,7 @@ namespace Galvira.FinTS
         {
             if (aKey == null)
                 throw new ArgumentNullException();
-            if (aKey.KeyState == FinSecureKeyState.NoKey || nNewKeyState < FinSecureKeyState.Passive)
+            if (aKey.KeyState == FinSecureKeyState.Null || nNewKeyState < FinSecureKeyState.Passive)
                 throw new ArgumentException();
             if (nNewKeyState < aKey.KeyState || m_nState != FinSecurityMediaState.Authenticated)
                 throw new InvalidOperationException();
@@ -439,7 +439,7 @@ namespace Galvira.FinTS
         {
             if (aKey == null)
                 throw new ArgumentNullException();
-            if (aKey.KeyState == FinSecureKeyState.NoKey)
+            if (aKey.KeyState == FinSecureKeyState.Null)
                 throw new ArgumentException();
             if (m_nState != FinSecurityMediaState.Authenticated)
                 throw new InvalidOperationException();
@@ -463,7 +463,7 @@ namespace Galvira.FinTS
         {
             if (aKey == null)
                 throw new ArgumentNullException();
-            if (aKey.KeyState == FinSecureKeyState.NoKey)
+            if (aKey.KeyState == FinSecureKeyState.Null)
                 throw new ArgumentException();
             if (aKey.KeyType != FinSecureKeyType.TempAuthenticationKey &&
                     aKey.KeyType != FinSecureKeyType.TempCipheringKey)

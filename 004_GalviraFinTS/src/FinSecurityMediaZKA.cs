@@ -124,7 +124,7 @@ namespace Galvira.FinTS
         protected override FinAuthenticateResult OnChangePin(string sOldPin, string sNewPin)
         {
             FinAuthenticateResult nResult = m_aSigApi.ZkaChangeCsaPassword(sOldPin, sNewPin);
-            if (nResult == FinAuthenticateResult.OKAY)
+            if (nResult == FinAuthenticateResult.Success)
             {
                 // letzte verifizierte PIN ist damit ungültig geworden
                 nResult = m_aSigApi.ZkaVerifyCsaPassword(sNewPin);
@@ -218,7 +218,7 @@ namespace Galvira.FinTS
             // communication service set.
             if (aContact.CountryCode == null || aContact.CountryCode.Length != 3 ||
                 aContact.BankCode == null || aContact.BankCode.Length == 0 || aContact.BankCode.Length > 30 ||
-                aContact.CommService == FinCommService.None ||
+                aContact.CommService == FinCommService.Null ||
                 aContact.CommAddress == null || aContact.CommAddress.Length == 0 || aContact.CommAddress.Length > 50 ||
                 aContact.UserID == null || aContact.UserID.Length == 0 || aContact.UserID.Length > 30)
             {
@@ -299,7 +299,7 @@ namespace Galvira.FinTS
                         nDigestAlgo = CryDigestAlgorithm.RipeMD160;
                         break;
                     case FinHash.Sha1:
-                        nDigestAlgo = CryDigestAlgorithm.SHA1;
+                        nDigestAlgo = CryDigestAlgorithm.Sha1;
                         break;
                     default:
                         throw new ArgumentException();

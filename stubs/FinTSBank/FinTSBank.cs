@@ -132,8 +132,10 @@ namespace FinTSBank
 					aStream.Flush();
 				}
 			}
-			catch (IOException)
+			catch (Exception x)
 			{
+				if (!(x is IOException))
+					Console.Error.WriteLine(x);	// a message it can't read ends the connection, not the bank
 			}
 			finally
 			{

@@ -157,7 +157,7 @@ namespace Galvira.Tests
 			CryRSA aKey = CryRSA.Generate(1024, CryNN.NNFERMAT4);
 			byte[] vbHash = new SHA1Managed().ComputeHash(Encoding.ASCII.GetBytes("abc"));
 			CrySignature aSig = new CrySignaturePKCS(aKey);
-			byte[] vbSignature = aSig.Sign(aSig.EncodeHash(vbHash, CryDigestAlgorithm.SHA1));
+			byte[] vbSignature = aSig.Sign(aSig.EncodeHash(vbHash, CryDigestAlgorithm.Sha1));
 			RSAParameters aParams = new RSAParameters();
 			aParams.Modulus = aKey.Modulus.ToBytes();
 			aParams.Exponent = aKey.PublicExponent.ToBytes();

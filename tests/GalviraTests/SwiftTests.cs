@@ -185,14 +185,14 @@ namespace Galvira.Tests
 			SwiftStatementReader aReader = Mt942Reader();
 			int nLines = 0, nReads = 0;
 			SwiftStatementReaderState nState;
-			while ((nState = aReader.ReadField()) != SwiftStatementReaderState.Trailer && nState != SwiftStatementReaderState.End && ++nReads < 100)
+			while ((nState = aReader.ReadField()) != SwiftStatementReaderState.EndOfText && nState != SwiftStatementReaderState.EndOfStream && ++nReads < 100)
 			{
 				if (nState == SwiftStatementReaderState.StatementLine)
 					nLines++;
 			}
 			Assert.Equal(2, nLines);
 			Assert.Equal(SwiftStatementReaderState.EndOfText, nState);
-			Assert.Equal(SwiftStatementReaderState.End, aReader.ReadField());
+			Assert.Equal(SwiftStatementReaderState.EndOfStream, aReader.ReadField());
 			Assert.Equal(SwiftStatementReaderState.EndOfStream, aReader.ReadField());
 		}
 

@@ -274,8 +274,8 @@ namespace Galvira.FinModel
                             aPaymt.Category = aStmtLine.SupplementaryDetails;
                             break;
                             
-                        case SwiftStatementReaderState.Trailer :
-                        case SwiftStatementReaderState.End :
+                        case SwiftStatementReaderState.EndOfText :
+                        case SwiftStatementReaderState.EndOfStream :
                         {
                             _InternalUpdateAcct();
                             this.IsDirty = true;

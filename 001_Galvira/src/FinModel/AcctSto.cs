@@ -341,7 +341,7 @@ namespace Galvira.FinModel
                         case 12: return AcctStoFreq.Annually;
                     }
                 }
-                else if (aDetails.TimeUnit == FinStoTimeUnit.Weakday &&
+                else if (aDetails.TimeUnit == FinStoTimeUnit.Week &&
                          aDetails.ExecDay != 0) // execute only on a specific day
                 {
                     switch (aDetails.PeriodLen)
@@ -361,12 +361,12 @@ namespace Galvira.FinModel
                 switch (value)
                 {
                     case AcctStoFreq.Weekly:
-                        nTimeUnit = FinStoTimeUnit.Weakday;
+                        nTimeUnit = FinStoTimeUnit.Week;
                         nPeriodLen = 1;
                         break;
 
                     case AcctStoFreq.BiWeekly:
-                        nTimeUnit = FinStoTimeUnit.Weakday;
+                        nTimeUnit = FinStoTimeUnit.Week;
                         nPeriodLen = 2;
                         break;
 
@@ -454,7 +454,7 @@ namespace Galvira.FinModel
                         break;
                 }
             }
-            else if (aDetails.TimeUnit == FinStoTimeUnit.Weakday)
+            else if (aDetails.TimeUnit == FinStoTimeUnit.Week)
             {
                 // For weekday units, ExecDay 0 means every working day and the period length is
                 // ignored.
@@ -527,7 +527,7 @@ namespace Galvira.FinModel
                     return Txt.Get("AcctSto_Ultimo");
                 }
             }
-            else if (aDetails.TimeUnit == FinStoTimeUnit.Weakday)
+            else if (aDetails.TimeUnit == FinStoTimeUnit.Week)
             {
                 if (aDetails.ExecDay == 0)
                 {
@@ -677,7 +677,7 @@ namespace Galvira.FinModel
                     }
                     break;
 
-                case FinStoTimeUnit.Weakday:
+                case FinStoTimeUnit.Week:
                     if (aDetails.ExecDay == 0) // 0 means every work day
                     {
                         // For every-working-day orders the result is tomorrow, even when tomorrow

@@ -3,8 +3,7 @@ namespace Galvira.FinModel {
   using Galvira.Swift;
 
   /// <summary>
-  /// Export-only comma CSV payee list. CsvToPayee is not overridden, so importing throws and is
-  /// reported as BadFile even though ImportPayees is advertised.
+  /// Comma CSV payee list without header: name, bank code and account number.
   /// </summary>
   internal class ImportExportQuickenPayees : ImportExportCsv {
     // ------------------------------------------------------------------
@@ -68,6 +67,18 @@ namespace Galvira.FinModel {
       aCsv[(int) CsvPayeeIndex.OwnerName] = aPayee.Name;
       aCsv[(int) CsvPayeeIndex.BankCode] = aPayee.BankCode;
       aCsv[(int) CsvPayeeIndex.AcctNo] = aPayee.AcctNo;
+    }
+
+    protected override Payee CsvToPayee(CsvValues aCsv) {
+      // Reverse of PayeeToCsv; a row without a display name gives no payee.
+      if (aCsv[(int) CsvPayeeIndex.DisplayName] == null) {
+	return null;
+      }
+      Payee aPayee = new Payee();
+      aPayee.Name = aCsv[(int) CsvPayeeIndex.DisplayName];
+      aPayee.BankCode = aCsv[(int) CsvPayeeIndex.BankCode];
+      aPayee.AcctNo = aCsv[(int) CsvPayeeIndex.AcctNo];
+      return aPayee;
     }
   }
 }

@@ -102,7 +102,7 @@ namespace Galvira.FinModel
           FinAuthenticateResult aAuthRes = aSecurityMedia.Authenticate(
             null, sPin);
 
-          if (aAuthRes != FinAuthenticateResult.OK)
+          if (aAuthRes != FinAuthenticateResult.Success)
           {
             string sMessage = OnlineContactFinTS.GetAuthResMessage(aAuthRes,
               FinSecurityMediaType.KeyFile);
@@ -183,7 +183,7 @@ namespace Galvira.FinModel
         FinAuthenticateResult aAuthRes = aSecurityMedia.Select(sReaderPath);
 
         // If selecting the application fails, no PIN prompt or error is shown.
-        if (aAuthRes == FinAuthenticateResult.OK)
+        if (aAuthRes == FinAuthenticateResult.Success)
         {
           // Prompt for the PIN
 
@@ -196,7 +196,7 @@ namespace Galvira.FinModel
           {
             aAuthRes = aSecurityMedia.Authenticate(null, sPin);
 
-            if (aAuthRes != FinAuthenticateResult.OK)
+            if (aAuthRes != FinAuthenticateResult.Success)
             {
               // Error box with message
 

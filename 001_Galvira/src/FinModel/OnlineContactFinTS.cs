@@ -104,15 +104,15 @@ namespace Galvira.FinModel {
                 // A null address for a PIN/TAN contact still selects HTTPS with the MIM filter.
                 // For other protocols a null value would reach Substring and throw.
                 if( value == null && m_aFinContact.IsPinTan ) {
-                    m_aFinContact.SetCommService( FinCommService.HTTPS, value, null ); // https, NULL, NULL
+                    m_aFinContact.SetCommService( FinCommService.Https, value, null ); // https, NULL, NULL
 					m_aFinContact.SetFilterFunction( "MIM" );
                 }
                 else if( string.Compare("https:", value.Substring(0,6), true) == 0 ) {
-                    m_aFinContact.SetCommService( FinCommService.HTTPS, value, null ); // https, NULL, NULL
+                    m_aFinContact.SetCommService( FinCommService.Https, value, null ); // https, NULL, NULL
 					m_aFinContact.SetFilterFunction( "MIM" );
                 }
                 else {
-                    m_aFinContact.SetCommService( FinCommService.HTTP, value, null ); // http, NULL, NULL
+                    m_aFinContact.SetCommService( FinCommService.TcpIp, value, null ); // http, NULL, NULL
 					m_aFinContact.SetFilterFunction( null );
                 }
             }
@@ -129,23 +129,23 @@ namespace Galvira.FinModel {
             set {
                 switch( value ) {
                 case OnlineContactProtocol.FinTSRDH1:    // set RDH
-                    m_aFinContact.SetCommService( FinCommService.HTTP, null, null ); // http, NULL, NULL
+                    m_aFinContact.SetCommService( FinCommService.TcpIp, null, null ); // http, NULL, NULL
 					m_aFinContact.SetFilterFunction( null );
                     m_aFinContact.SecurityProcCode      = "RDH";
                     m_aFinContact.SecurityProcVersion   = 0;
-                    m_aFinContact.SecurityMediaType     = FinSecurityMediaType.AuthKeyFile;
+                    m_aFinContact.SecurityMediaType     = FinSecurityMediaType.KeyFile;
                     break;
 
                 case OnlineContactProtocol.FinTSDDV1:    // set DDV
-                    m_aFinContact.SetCommService( FinCommService.HTTP, null, null ); // http, NULL, NULL
+                    m_aFinContact.SetCommService( FinCommService.TcpIp, null, null ); // http, NULL, NULL
 					m_aFinContact.SetFilterFunction( null );
                     m_aFinContact.SecurityProcCode      = "DDV";
                     m_aFinContact.SecurityProcVersion   = 0;
-                    m_aFinContact.SecurityMediaType     = FinSecurityMediaType.AuthCard;
+                    m_aFinContact.SecurityMediaType     = FinSecurityMediaType.SmartCard;
                     break;
 
                 case OnlineContactProtocol.FinTSTAN1:    // set PIN/TAN
-                    m_aFinContact.SetCommService(FinCommService.HTTPS, null, null); // https, NULL, NULL
+                    m_aFinContact.SetCommService(FinCommService.Https, null, null); // https, NULL, NULL
 					m_aFinContact.SetFilterFunction("MIM");
 					m_aFinContact.SecurityProcCode      = "PIN";
                     m_aFinContact.SecurityProcVersion   = 0;
@@ -280,7 +280,7 @@ namespace Galvira.FinModel {
                 // A nonzero CustSysStat means the contact needs a customer system ID. The dialog
                 // then only asks for that ID and skips the full synchronisation.
                 if( m_aFinContact.CustSysStat != 0 ) {
-                    nDialogType = FinDialogType.CreateSystemId_SkipSynchronisation;
+                    nDialogType = FinDialogType.SyncCustSysID;
                 }
                 else {
                     nDialogType = FinDialogType.Standard;
@@ -609,11 +609,11 @@ namespace Galvira.FinModel {
         {
             string sAuthType;
             switch( nMediaType ) {
-            case FinSecurityMediaType.AuthCard:
+            case FinSecurityMediaType.SmartCard:
                 sAuthType = Txt.Get("OnlineContactFinTS_Card");
                 break;
                 
-            case FinSecurityMediaType.AuthCertGateCd:
+            case FinSecurityMediaType.Certgate:
                 sAuthType = Txt.Get("OnlineContactFinTS_Certgate");
                 break;
                 
@@ -624,17 +624,17 @@ namespace Galvira.FinModel {
             
             string sMessage;
             switch( nAuthRes ) {
-            case FinAuthenticateResult.DeviceError:
+            case FinAuthenticateResult.MediaBlocked:
                 // Error accessing authorisation device ("Chip card is blocked after 3 wrong entries")
                 sMessage = Txt.Get("OnlineContactFinTS_SecBlocked");
                 break;
                 
-            case FinAuthenticateResult.KeyWrongPassword:
+            case FinAuthenticateResult.WrongPassphrase:
                 // Wrong pin
                 sMessage = Txt.Get("OnlineContactFinTS_SecWrong");
                 break;
 
-            case FinAuthenticateResult.KeyNoPassword:
+            case FinAuthenticateResult.NoPassphrase:
                 // No PIN was given.
                 sMessage = Txt.Get("OnlineContactFinTS_SecNone");
                 break;
@@ -700,7 +700,7 @@ namespace Galvira.FinModel {
                 // After a successful unlock the PIN is set to null, so InitDialog gets no PIN for
                 // key file and chip card contacts.
                 sPin = null;
-                if( eAuthRes != FinAuthenticateResult.OK ) {
+                if( eAuthRes != FinAuthenticateResult.Success ) {
                     _ShowAuthRes( eAuthRes );
                     m_aDocket.Append( OnlineDocketIcon.Info, Txt.Get("OnlineContactFinTS_Cancel") );
                     Pin = null;
@@ -718,7 +718,7 @@ namespace Galvira.FinModel {
             m_aDocket.Append( OnlineDocketIcon.Info, sText );
 
             FinMessage aMessage;
-            FinMessageResult nResult = FinMessageResult.Ok;
+            FinMessageResult nResult = FinMessageResult.Success;
 
             try {
                 // The security function is saved before InitDialog because the bank's reply can
@@ -729,14 +729,14 @@ namespace Galvira.FinModel {
                 nResult = aMessage.EvaluateMessageResult();
 
                 // If we get an error, see if we can change stuff around
-                if( nResult != FinMessageResult.Ok ) {
+                if( nResult != FinMessageResult.Success ) {
 
                     // Cancel the dialog first
                     m_aFinDialog.CancelDialog();
 
                     bool fRepeat = false;
                     switch( nResult ) {
-                    case FinMessageResult.ErrorMessageClientVersion:
+                    case FinMessageResult.ErrorProcPrepVersion:
                         {
                             // bank doesn't like the client version, switch to the alternative one
                             int nProcPreparationVersion = 5 - m_aFinDialog.ProcPreparationVersion;
@@ -748,15 +748,15 @@ namespace Galvira.FinModel {
                         }
                         break;
 
-                    case FinMessageResult.ErrorJustSynchronised:
+                    case FinMessageResult.ErrorTanProcess:
                         fRepeat = _ChooseTanProcess( nOldSecFunc );
                         break;
 
                     // When the bank asks for a new customer system ID or does not know the current
                     // one, the ID is dropped and the signature ID goes back to 1. There is no
                     // retry here, so the next connect sends these values.
-                    case FinMessageResult.ErrorCustSysIdNeeded:
-                    case FinMessageResult.ErrorCustSysIdUnknown:
+                    case FinMessageResult.ErrorSignatureID:
+                    case FinMessageResult.ErrorCustSysID:
                         m_aFinContact.CustSysID = null;
                         m_aFinContact.SignatureID = 1;
                         break;
@@ -795,14 +795,14 @@ namespace Galvira.FinModel {
             }
 
             // If the bank reported a wrong PIN, don't store this PIN
-            if( nResult == FinMessageResult.ErrorWrongPin ) {
+            if( nResult == FinMessageResult.ErrorPin ) {
                 Pin = null;
                 ClearPinCache();
             }
 
             // The outcome is judged by the dialog state, not by nResult, so warnings after a
             // successful init still count as connected.
-            return (m_aFinDialog.State == FinDialogState.OK);
+            return (m_aFinDialog.State == FinDialogState.Online);
         }
 
         private OnlineContactResult _ExecuteOrder( FinOrder aFinOrder, Order aOrder, bool fNeedTan )
@@ -846,7 +846,7 @@ namespace Galvira.FinModel {
             FinMessageResult nResult = aResponse.EvaluateMessageResult();
             // The security functions can change after this response. _ChooseTanProcess switches
             // the stored TAN procedure for later orders, and this order's result stays as it is.
-            if( nResult == FinMessageResult.ErrorJustSynchronised ) {
+            if( nResult == FinMessageResult.ErrorTanProcess ) {
                 _ChooseTanProcess( nSecFunc );
             }
 
@@ -1201,11 +1201,11 @@ namespace Galvira.FinModel {
             case FinCommServiceExceptionCode.ConnectFailure:
                 m_aDocket.Append( OnlineDocketIcon.Critical, Txt.Get("OnlineContactFinTS_ConnectFail") );
                 break;
-            case FinCommServiceExceptionCode.ConnectionBroken:
+            case FinCommServiceExceptionCode.ConnectionClosed:
                 m_aDocket.Append( OnlineDocketIcon.Critical, Txt.Get("OnlineContactFinTS_ConnectionClosed") );
                 break;
 
-            case FinCommServiceExceptionCode.RequestError:
+            case FinCommServiceExceptionCode.ProtocolError:
                 WebException xWeb     = null;
                 string       sMessage = null;
                 if( xCommService.InnerException != null ) {
@@ -1220,7 +1220,7 @@ namespace Galvira.FinModel {
                 m_aDocket.Append( OnlineDocketIcon.Critical, sMessage );
                 break;
 
-            case FinCommServiceExceptionCode.RequestTimeout:
+            case FinCommServiceExceptionCode.Timeout:
                 m_aDocket.Append( OnlineDocketIcon.Critical, Txt.Get("OnlineContactFinTS_Timeout") );
                 break;
 
@@ -1246,7 +1246,7 @@ namespace Galvira.FinModel {
                 m_aDocket.Append( OnlineDocketIcon.Critical, Txt.Get("OnlineContactFinTS_BrokenKeyFile") );
                 break;
 
-            case FinSecurityExceptionCode.IncompleteSecurity:   
+            case FinSecurityExceptionCode.IncompleteSecurityMedia:   
                 m_aDocket.Append( OnlineDocketIcon.Critical, Txt.Get("OnlineContactFinTS_IncompleteSec") );
                 break;
 

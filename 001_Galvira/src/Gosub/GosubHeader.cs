@@ -202,6 +202,8 @@ namespace Galvira.Gosub
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
 			base.OnMouseUp(e);
+			// The handlers open a menu that runs its own loop: release the mouse for it.
+			Capture = false;
 			bool fRight = (m_aRightHeaderItem != null && e.X >= ClientSize.Width / 2);
 			EventHandler aHandler = fRight ? RightClickEvent : LeftClickEvent;
 			if ((fRight || m_aLeftHeaderItem != null) && aHandler != null)

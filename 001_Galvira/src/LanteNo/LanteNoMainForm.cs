@@ -147,6 +147,7 @@ namespace Galvira.LanteNo
             m_aOrderMenuItem.MenuItems.Add(m_aInquiryMenuItem);
             m_aOrderMenuItem.MenuItems.Add(m_aBarMenuItem);
             m_aOrderMenuItem.MenuItems.Add(m_aRemittMenuItem);
+            m_aOrderMenuItem.MenuItems.Add(new MenuItem(Txt.Get("DebitForm_Header"), new EventHandler(DebitMenuItem_Click)));
             m_aOrderMenuItem.MenuItems.Add(m_aTransferMenuItem);
             m_aOrderMenuItem.MenuItems.Add(m_aStandingOrderMenuItem);
             m_aExtrasMenuItem.MenuItems.Add(m_aQuitMenuItem);

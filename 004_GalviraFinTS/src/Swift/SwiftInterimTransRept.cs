@@ -27,7 +27,7 @@ namespace Galvira.Swift
 			for (;;)
 			{
 				SwiftStatementReaderState nState = aReader.ReadField();
-				if (nState == SwiftStatementReaderState.End || (nState == SwiftStatementReaderState.Trailer && !fMerge))
+				if (nState == SwiftStatementReaderState.EndOfStream || (nState == SwiftStatementReaderState.EndOfText && !fMerge))
 					return aRept;
 				if (nState == SwiftStatementReaderState.StatementLine)
 					aRept.m_vStmtLines.Add(aReader.StatementLine);

@@ -22,11 +22,7 @@ namespace Galvira.Swift
 		/// <summary>"-", the end of one statement or report</summary>
 		EndOfText,
 		/// <summary>the end of the stream</summary>
-		EndOfStream,
-
-		// the same two states under the names that the payments import waits for
-		Trailer = EndOfText,
-		End = EndOfStream
+		EndOfStream
 	}
 
 	////////////////////////////////////////////////////////////////////////
