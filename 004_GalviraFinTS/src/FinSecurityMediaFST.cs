@@ -501,8 +501,8 @@ namespace Galvira.FinTS
 		}
 
 		/// <summary>
-		/// Data is decrypted in place in the file buffer, so an entry or element yields plain data
-		/// only on its first decryption after the file is selected.
+		/// Data is decrypted into a new buffer; the file buffer stays as read, so that a retry with
+		/// another passphrase works on the stored data.
 		/// </summary>
 		private static byte[] _DecryptWithT(byte[] vbData, int nOffset, int nLength, byte[] vbT)
 		{
@@ -541,14 +541,16 @@ namespace Galvira.FinTS
 			aDES = new CryTrippleDES();
 			aDES.Initialize(vbK1, vbK2, false);
 
+			byte[]	vbPlain = new byte[nLength];
+
 			for (nIdx = 0; nIdx < nLength; nIdx += 8)
 			{
-				aDES.CryptBlock(vbData, nOffset + nIdx, vbData, nOffset + nIdx);
+				aDES.CryptBlock(vbData, nOffset + nIdx, vbPlain, nIdx);
 			}
 
 			byte	cLastByte;
 
-			cLastByte = vbData[nOffset + nLength - 1];
+			cLastByte = vbPlain[nLength - 1];
 
 			// A final byte of 1 to 8 is taken as padding and removed; any other value leaves the
 			// length unchanged.
@@ -560,7 +562,7 @@ namespace Galvira.FinTS
 			byte[]	vbRet;
 
 			vbRet = new byte[nLength];
-			Buffer.BlockCopy(vbData, nOffset, vbRet, 0, nLength);
+			Buffer.BlockCopy(vbPlain, 0, vbRet, 0, nLength);
 			return vbRet;
 		}
 		#endregion // Private Methods

@@ -36,24 +36,19 @@ namespace Galvira.FinTS
             if (sFilename == "")
                 throw new ArgumentException();
 
-            FinSecurityMediaRDH aRDH = new FinSecurityMediaRDH();
-            FinSecurityMediaSIZ aSIZ = new FinSecurityMediaSIZ();
-            FinSecurityMediaFST aFST = new FinSecurityMediaFST();
-            try
+            // Each format is tried on its own, so that one whose probe throws on the file does not
+            // keep the next one from trying.
+            IFinSecurityMedia[] vaMedia = { new FinSecurityMediaRDH(), new FinSecurityMediaSIZ(), new FinSecurityMediaFST() };
+            foreach (IFinSecurityMedia aMedia in vaMedia)
             {
-                FinAuthenticateResult eResult;
-                eResult = aRDH.Select(sFilename);
-                if (eResult == FinAuthenticateResult.Success)
-                    return aRDH;
-                eResult = aSIZ.Select(sFilename);
-                if (eResult == FinAuthenticateResult.Success)
-                    return aSIZ;
-                eResult = aFST.Select(sFilename);
-                if (eResult == FinAuthenticateResult.Success)
-                    return aFST;
-            }
-            catch
-            {
+                try
+                {
+                    if (aMedia.Select(sFilename) == FinAuthenticateResult.Success)
+                        return aMedia;
+                }
+                catch
+                {
+                }
             }
             return null;
         }

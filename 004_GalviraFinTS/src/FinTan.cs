@@ -91,6 +91,8 @@ namespace Galvira.FinTS
             // Process 2 also takes over this TAN order's status segment, because the associated
             // order has no reply of its own.
             m_aAssocOrder.SetStatusSegment(StatusSegment);
+            // Completed again, so that it builds its results from the step-2 reply.
+            m_aAssocOrder.SetExecuted();
          }
       }
    }

@@ -28,9 +28,8 @@
 #define SMS_E_MISC 0x81FF0200u
 
 /* Mono's embedding API, exported by the mono executable. */
-void *mono_get_root_domain(void);
+void *mono_domain_get(void);
 void *mono_thread_attach(void *domain);
-void mono_thread_detach(void *thread);
 void *mono_image_loaded(const char *name);
 void *mono_class_from_name(void *image, const char *ns, const char *name);
 void *mono_class_get_method_from_name(void *klass, const char *name, int params);
@@ -38,6 +37,7 @@ void *mono_runtime_invoke(void *method, void *obj, void **params, void **exc);
 
 static unsigned s_nHandles, s_nMessages;
 static intptr_t s_hWindow;
+static void *s_pDomain;
 static int s_fWatching;
 
 static void _Dir(char *sPath, const char *sSub)
@@ -86,7 +86,7 @@ uint32_t SmsSendMessage(uint32_t hSms, const uint8_t *pSmsc, const uint8_t *pAdd
 		cbAddress += 2;
 	*pnMessageId = __sync_add_and_fetch(&s_nMessages, 1);
 	_Dir(sPath, "/sent");
-	sprintf(sPath + strlen(sPath), "/%ld-%d-%u.txt", (long)time(NULL), (int)getpid(), *pnMessageId);
+	sprintf(sPath + strlen(sPath), "/%ld-%d-%08u.txt", (long)time(NULL), (int)getpid(), *pnMessageId);
 	FILE *pFile = fopen(sPath, "w");
 	if (pFile == NULL)
 		return SMS_E_MISC;
@@ -113,39 +113,45 @@ int CloseHandle(void *hObject)
 	return 1;
 }
 
-/* Hands one inbox file to the subscriber window. The window reads the data after the call returns
- * (Mono's SendMessage from another thread does not wait), so the page is not freed. Pointers in
- * the device's COPYDATASTRUCT are 32 bits wide, hence MAP_32BIT. */
-static void _Deliver(char *pFile, size_t cbFile)
+/* Hands one inbox file to the subscriber window, on a thread of its own that ends afterwards (Mono
+ * does not exit while a thread it once knew lives on). The window reads the data after the call
+ * returns (Mono's SendMessage from another thread does not wait), so the page is not freed.
+ * Pointers in the device's COPYDATASTRUCT are 32 bits wide, hence MAP_32BIT. */
+static char s_vbFile[16384];
+static size_t s_cbFile;
+
+static void *_Deliver(void *pArg)
 {
+	char *pFile = s_vbFile;
+	size_t cbFile = s_cbFile;
 	char *pBody = memchr(pFile, '\n', cbFile);
 	if (pBody == NULL)
-		return;
+		return NULL;
 	*pBody++ = 0;
 	size_t cbMap = 2 * cbFile + 32;
 	uint32_t *pCopyData = mmap(NULL, cbMap, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
 	if (pCopyData == MAP_FAILED)
-		return;
+		return NULL;
 	char *pData = (char *)(pCopyData + 4);
 	size_t cb = _Convert("UTF-16LE", "UTF-8", pBody, pFile + cbFile - pBody, pData, cbMap - 24) + 2;
 	cb += _Convert("UTF-16LE", "UTF-8", pFile, strlen(pFile), pData + cb, cbMap - 24 - cb) + 2;
 	pCopyData[1] = (uint32_t)cb;
 	pCopyData[2] = (uint32_t)(uintptr_t)pData;
 
-	void *pThread = mono_thread_attach(mono_get_root_domain());
+	mono_thread_attach(s_pDomain);
 	void *pClass = mono_class_from_name(mono_image_loaded("System.Windows.Forms"), "System.Windows.Forms", "XplatUI");
 	intptr_t hWnd = s_hWindow, nWParam = 0, nLParam = (intptr_t)pCopyData;
 	int32_t nMsg = 0x4A; /* WM_COPYDATA */
 	void *vpArgs[] = { &hWnd, &nMsg, &nWParam, &nLParam };
 	void *pException = NULL;
 	mono_runtime_invoke(mono_class_get_method_from_name(pClass, "SendMessage", 4), NULL, vpArgs, &pException);
-	mono_thread_detach(pThread);
+	return NULL;
 }
 
 static void *_Watch(void *pArg)
 {
 	char sPath[1200], sFile[1500];
-	static char vbFile[16384];
+	pthread_t aThread;
 	for (;;)
 	{
 		usleep(200000);
@@ -160,10 +166,11 @@ static void *_Watch(void *pArg)
 			FILE *pFile = fopen(sFile, "r");
 			if (pFile == NULL)
 				continue;
-			size_t cbFile = fread(vbFile, 1, sizeof(vbFile) - 1, pFile);
+			s_cbFile = fread(s_vbFile, 1, sizeof(s_vbFile), pFile);
 			fclose(pFile);
 			unlink(sFile);
-			_Deliver(vbFile, cbFile);
+			if (pthread_create(&aThread, NULL, _Deliver, NULL) == 0)
+				pthread_join(aThread, NULL);
 		}
 		if (pDir != NULL)
 			closedir(pDir);
@@ -171,12 +178,14 @@ static void *_Watch(void *pArg)
 	return NULL;
 }
 
-/* The device's mail-rule plug-in finds the window by this title; it is watched from then on. */
+/* The device's mail-rule plug-in finds the window by this title; it is watched from then on, and
+ * messages go to it in the application domain that made it. */
 int SetWindowText(intptr_t hWnd, const char *sText)
 {
 	if (strcmp(sText, "Galvira.Sms.SubscriberWindow") != 0)
 		return 1;
 	s_hWindow = hWnd;
+	s_pDomain = mono_domain_get();
 	if (__sync_bool_compare_and_swap(&s_fWatching, 0, 1))
 	{
 		pthread_t aThread;

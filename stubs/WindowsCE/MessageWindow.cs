@@ -22,7 +22,7 @@ namespace Microsoft.WindowsCE.Forms
 		public MessageWindow()
 		{
 			m_aReceiver = new Receiver(this);
-			m_aReceiver.CreateHandle(new CreateParams());
+			m_aReceiver.CreateHandle(new CreateParams { Caption = "" });
 		}
 
 		public IntPtr Hwnd
@@ -38,7 +38,7 @@ namespace Microsoft.WindowsCE.Forms
 
 		public void Dispose()
 		{
-			m_aReceiver.DestroyHandle();
+			m_aReceiver.ReleaseHandle();
 		}
 
 		private sealed class Receiver : NativeWindow

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Galvira.Gosub;
@@ -156,22 +157,22 @@ namespace GalviraTests
 			GosubRegistryKey aCreated = GosubRegistryKey.Create(GosubRegistryKey.HKEY_CURRENT_USER, sPath);
 			Assert.NotNull(aCreated);
 			aCreated.Close();
+			// FinApplication's helpers, on the key _Run would set.
+			object aApp = typeof(FinApplication).GetField("g_aSingleton", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			FieldInfo aKeyName = typeof(FinApplication).GetField("m_sRegKeyName", BindingFlags.NonPublic | BindingFlags.Instance);
+			object aSavedKeyName = aKeyName.GetValue(aApp);
 			try
 			{
-				using (GosubRegistryKey aKey = new GosubRegistryKey(GosubRegistryKey.HKEY_CURRENT_USER, sPath))
-				{
-					aKey.SetValue("DataPath", GosubRegistryKey.Type.Credentials, Encoding.Unicode.GetBytes("/home/ä/Galvira"));
-				}
-				using (GosubRegistryKey aKey = new GosubRegistryKey(GosubRegistryKey.HKEY_CURRENT_USER, sPath))
-				{
-					Assert.Equal("/home/ä/Galvira", aKey.QueryStringValue("DataPath"));
-					aKey.DeleteValue("DataPath");
-					Assert.Null(aKey.QueryStringValue("DataPath"));
-					aKey.DeleteValue("DataPath");
-				}
+				aKeyName.SetValue(aApp, sPath);
+				FinApplication.SetRegistryValue("DataPath", "/home/ä/Galvira");
+				Assert.Equal("/home/ä/Galvira", FinApplication.GetRegistryValue("DataPath"));
+				FinApplication.DeleteRegistryValue("DataPath");
+				Assert.Null(FinApplication.GetRegistryValue("DataPath"));
+				FinApplication.DeleteRegistryValue("DataPath");
 			}
 			finally
 			{
+				aKeyName.SetValue(aApp, aSavedKeyName);
 				Registry.CurrentUser.DeleteSubKeyTree(@"Software\GalviraTests", false);
 			}
 		}

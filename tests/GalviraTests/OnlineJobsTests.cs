@@ -57,7 +57,6 @@ namespace Galvira.Tests
 			{
 				aScript.RunScript(this);
 				Assert.True(m_aDone.WaitOne(60000), "script hangs");
-				System.IO.File.AppendAllText("/tmp/docket.txt", "=== " + aScript.GetType().Name + "\n" + string.Join("\n", Lines.ToArray()) + "\n");
 			}
 		}
 
@@ -106,15 +105,15 @@ namespace Galvira.Tests
 
 			ArrayList vaAccts = new ArrayList();
 			aDocket.Run(new OnlineSynchroniseScript(m_aModel, m_aContact, vaAccts));
-			_Answer(DialogResult.Yes);
-			m_aModel.AddNewSyncAccts(m_aContact, vaAccts);
+			using (_Answer(DialogResult.Yes))
+				m_aModel.AddNewSyncAccts(m_aContact, vaAccts);
 			return vaAccts;
 		}
 
 		/// <summary>
-		/// Answers the next message box the program shows on this thread.
+		/// Answers the next message box the program shows on this thread, until disposed.
 		/// </summary>
-		private static void _Answer(DialogResult nResult)
+		private static IDisposable _Answer(DialogResult nResult)
 		{
 			System.Windows.Forms.Timer aTimer = new System.Windows.Forms.Timer();
 			aTimer.Interval = 100;
@@ -128,6 +127,7 @@ namespace Galvira.Tests
 				}
 			};
 			aTimer.Start();
+			return aTimer;
 		}
 
 		/// <summary>
@@ -151,14 +151,20 @@ namespace Galvira.Tests
 			return m_aModel.Accts.GetAcctByName("Girokonto");
 		}
 
+		private string _Post(Acct aAcct, FinRemitt aRemitt, string sOrderTag)
+		{
+			Thread.Sleep(1000 - DateTime.Now.Millisecond);	// outbox ids count seconds, as a user's orders do
+			return m_aModel.Outbox.PostRemittOrder(aAcct, aRemitt, sOrderTag, sOrderTag);
+		}
+
 		/// <summary>
-		/// Queues an order as MainForm.Remitt / Reclass / CancelPostdatedSingRemitt do.
+		/// Queues an order as MainForm.Remitt / Reclass do.
 		/// </summary>
 		private AcctPaymt _PostRemitt(Acct aAcct, FinRemitt aRemitt, string sOrderTag, AcctPaymtState nState)
 		{
 			AcctPaymt aPaymt = new AcctPaymt(aRemitt, true);
 			aPaymt.State = nState;
-			aPaymt.OutboxID = m_aModel.Outbox.PostRemittOrder(aAcct, aRemitt, sOrderTag, sOrderTag);
+			aPaymt.OutboxID = _Post(aAcct, aRemitt, sOrderTag);
 			aAcct.Paymts.Add(aPaymt);
 			aAcct.SaveAll();
 			return aPaymt;
@@ -169,7 +175,7 @@ namespace Galvira.Tests
 		/// </summary>
 		private Order _PostSto(Acct aAcct, AcctSto aSto, string sOrderTag, AcctStoState nState)
 		{
-			aSto.OutboxID = m_aModel.Outbox.PostRemittOrder(aAcct, aSto.Sto, sOrderTag, sOrderTag);
+			aSto.OutboxID = _Post(aAcct, aSto.Sto, sOrderTag);
 			aSto.State = nState;
 			if (aSto.Stos == null)
 				aAcct.Stos.Add(aSto);
@@ -186,17 +192,6 @@ namespace Galvira.Tests
 		}
 
 		[Fact]
-		public void FetchBalanceAndStatements()
-		{
-			Acct aAcct = _Giro();
-			Docket aDocket = _SendReceive(aAcct, OnlineSendReceiveFlags.Balances);
-			Assert.Equal(1737.45m, aAcct.BalanceAmount);
-			aDocket = _SendReceive(null, OnlineSendReceiveFlags.Statements);
-			Assert.Equal(1737.45m, aAcct.BalanceAmount);
-			Assert.Equal(4, aAcct.Stmt.DayCount);
-		}
-
-		[Fact]
 		public void SyncAddsTheContactsAccounts()
 		{
 			Docket aDocket = new Docket();
@@ -207,6 +202,17 @@ namespace Galvira.Tests
 			Assert.Equal(2, m_aModel.Accts.AcctsList.Count);
 			Acct aAcct = m_aModel.Accts.GetAcctByName("Girokonto");
 			Assert.Equal("Testbank", aAcct.ContactName);
+		}
+
+		[Fact]
+		public void FetchBalanceAndStatements()
+		{
+			Acct aAcct = _Giro();
+			_SendReceive(aAcct, OnlineSendReceiveFlags.Balances);
+			Assert.Equal(1737.45m, aAcct.BalanceAmount);
+			_SendReceive(null, OnlineSendReceiveFlags.Statements);
+			Assert.Equal(1737.45m, aAcct.BalanceAmount);
+			Assert.Equal(4, aAcct.Stmt.DayCount);
 		}
 
 		[Fact]
@@ -247,7 +253,7 @@ namespace Galvira.Tests
 
 			// One-step: the next TAN of the list.
 			_PostRemitt(aAcct, _Remitt(aAcct, "7654321", "Erika Mustermann", 1m), "SingRemitt", AcctPaymtState.OutboxRemitt);
-			Docket aDocket = _SendReceive(null, OnlineSendReceiveFlags.Orders);
+			_SendReceive(null, OnlineSendReceiveFlags.Orders);
 			Assert.Equal(OrderState.Succeeded, m_aModel.Outbox[0].State);
 			Assert.Equal(TanStatus.Used, aTanList[0].Status);
 
@@ -258,7 +264,7 @@ namespace Galvira.Tests
 			m_aContact.TanProcedure = (string) vIDs[0];
 			_PostRemitt(aAcct, _Remitt(aAcct, "7654321", "Erika Mustermann", 2m), "SingRemitt", AcctPaymtState.OutboxRemitt);
 			_PostRemitt(aAcct, _Remitt(aAcct, "7654321", "Erika Mustermann", 3m), "SingRemitt", AcctPaymtState.OutboxRemitt);
-			aDocket = _SendReceive(null, OnlineSendReceiveFlags.Orders | OnlineSendReceiveFlags.Balances, "100303");
+			Docket aDocket = _SendReceive(null, OnlineSendReceiveFlags.Orders | OnlineSendReceiveFlags.Balances, "100303");
 			Assert.Equal(new string[] { (string) vNames[0] }, aDocket.Asked.ToArray());
 			Assert.Equal(TanStatus.Used, aTanList[1].Status);
 			for (int i = 0; i < 3; i++)
@@ -271,22 +277,99 @@ namespace Galvira.Tests
 		{
 			Acct aAcct = _Giro();
 			Acct aSaving = m_aModel.Accts.GetAcctByName("Sparkonto");
-			AcctPaymt aNow = _PostRemitt(aAcct, _Remitt(aAcct, "4443332", "Stadtwerke", 70m), "SingRemitt", AcctPaymtState.OutboxRemitt);
+			_PostRemitt(aAcct, _Remitt(aAcct, "4443332", "Stadtwerke", 70m), "SingRemitt", AcctPaymtState.OutboxRemitt);
 			FinRemitt aRemitt = _Remitt(aAcct, "4443332", "Stadtwerke", 80m);
 			aRemitt.ScheduledDate = new SwiftDate(2030, 2, 1);
-			AcctPaymt aLater = _PostRemitt(aAcct, aRemitt, "SubmitPostdatedSingRemitt", AcctPaymtState.OutboxPostdatedRemitt);
+			_PostRemitt(aAcct, aRemitt, "SubmitPostdatedSingRemitt", AcctPaymtState.OutboxPostdatedRemitt);
 			_PostRemitt(aAcct, _Remitt(aAcct, aSaving.AcctNo, "Erika Mustermann", 100m), "Reclassification", AcctPaymtState.OutboxRemitt);
 
 			// A wrong TAN fails the order; retried, it goes.
-			Docket aDocket = _SendReceive(null, OnlineSendReceiveFlags.Orders, "1", "100202", "100303");
+			_SendReceive(null, OnlineSendReceiveFlags.Orders, "1", "100202", "100303");
 			Assert.Equal(OrderState.Failed, m_aModel.Outbox[0].State);
 			m_aModel.Outbox.RetryOrder(m_aModel.Outbox[0]);
-			aDocket = _SendReceive(null, OnlineSendReceiveFlags.Orders | OnlineSendReceiveFlags.Statements
+			_SendReceive(null, OnlineSendReceiveFlags.Orders | OnlineSendReceiveFlags.Statements
 				| OnlineSendReceiveFlags.PostdatedRemitts, "100404");
 			for (int i = 0; i < 3; i++)
 				Assert.Equal(OrderState.Succeeded, m_aModel.Outbox[i].State);
+
+			// The next fetch shows the bookings of today, and the postdated one waiting at the bank
+			// beside the bank's own; the sent remittance is matched with its booking.
 			Assert.Equal(1567.45m, aAcct.BalanceAmount);
+			Assert.Equal(-170m, aAcct.Stmt.GetDay(aAcct.Stmt.FindDay(SwiftDate.Now)).ChangeAmount);
 			Assert.Equal(5100m, aSaving.BalanceAmount);
+			Assert.Equal(2, aAcct.Paymts.Count);
+			Assert.Equal(AcctPaymtState.BankPostdatedRemitt, aAcct.Paymts[0].State & AcctPaymtState.All);
+			Assert.Equal(AcctPaymtState.BankPostdatedRemitt, aAcct.Paymts[1].State & AcctPaymtState.All);
+		}
+
+		[Fact]
+		public void SetUpModifyAndCancelAStandingOrder()
+		{
+			Acct aAcct = _Giro();
+			m_aContact.TanProcedure = OnlineContact.TANPROC_ITAN;
+			AcctSto aSto = new AcctSto();
+			aSto.OrderingAcctNo = aAcct.AcctNo;
+			aSto.OrderingBankCode = aAcct.BankCode;
+			aSto.PayeeName = "Sportverein";
+			aSto.PayeeAcctNo = "5556667";
+			aSto.PayeeBankCode = "10020030";
+			aSto.Value = 15m;
+			aSto.PaymtPurpose = new string[] { "Beitrag" };
+			aSto.Freq = AcctStoFreq.Monthly;
+			aSto.ExecuteFirstTimeOn = new DateTime(2027, 1, 15);
+			aSto.ExecDay = 15;
+			Order aOrder = _PostSto(aAcct, aSto, "SetupStandingOrder", AcctStoState.OutboxSetupSto);
+			_SendReceive(aAcct, OnlineSendReceiveFlags.Orders, "100101");
+			Assert.Equal(OrderState.Succeeded, aOrder.State);
+			Assert.Equal(AcctStoState.Bank, aSto.State);
+			string sId = aOrder.ResponseData.SelectSingleNode("//OrderID").InnerText;
+
+			_SendReceive(aAcct, OnlineSendReceiveFlags.StandingOrders);
+			Assert.Equal(2, aAcct.Stos.Count);
+			aSto = aAcct.Stos[0].Sto.OrderID == sId ? aAcct.Stos[0] : aAcct.Stos[1];
+			Assert.Equal(sId, aSto.Sto.OrderID);
+			aSto.Reschedule();
+			aSto.Value = 20m;
+			aOrder = _PostSto(aAcct, aSto, "ModifyStandingOrder", AcctStoState.OutboxModifySto);
+			_SendReceive(aAcct, OnlineSendReceiveFlags.Orders | OnlineSendReceiveFlags.StandingOrders, "100202");
+			Assert.Equal(OrderState.Succeeded, aOrder.State);
+			aSto = aAcct.Stos[0].Sto.OrderID == sId ? aAcct.Stos[0] : aAcct.Stos[1];
+			Assert.Equal(20m, aSto.Value);
+
+			aOrder = _PostSto(aAcct, aSto, "CancelStandingOrder", AcctStoState.OutboxCancelSto);
+			_SendReceive(aAcct, OnlineSendReceiveFlags.Orders, "100303");
+			Assert.Equal(OrderState.Succeeded, aOrder.State);
+			Assert.Equal(1, aAcct.Stos.Count);
+			_SendReceive(aAcct, OnlineSendReceiveFlags.StandingOrders);
+			Assert.Equal("DA1", aAcct.Stos[0].Sto.OrderID);
+		}
+
+		[Fact]
+		public void CancelAPostdatedRemittance()
+		{
+			Acct aAcct = _Giro();
+			_SendReceive(aAcct, OnlineSendReceiveFlags.PostdatedRemitts);
+			AcctPaymt aPaymt = aAcct.Paymts[0];
+			Assert.True(m_aModel.AcctSupptsOrder(aAcct, "CancelPostdatedSingRemitt") && aPaymt.HaveOrderID);
+			// MainForm.CancelPostdatedSingRemitt
+			aPaymt.OutboxID = _Post(aAcct, aPaymt.Remitt, "CancelPostdatedSingRemitt");
+			aPaymt.State = AcctPaymtState.OutboxCancelPostdatedRemitt;
+			aAcct.SaveAll();
+			_SendReceive(aAcct, OnlineSendReceiveFlags.Orders, "100101");
+			Assert.Equal(0, aAcct.Paymts.Count);
+			_SendReceive(aAcct, OnlineSendReceiveFlags.PostdatedRemitts);
+			Assert.Equal(0, aAcct.Paymts.Count);
+		}
+
+		[Fact]
+		public void WrongPinIsRefused()
+		{
+			Docket aDocket = new Docket();
+			aDocket.Secrets.Enqueue("54321");
+			Assert.Empty(_NewContactAndSync(aDocket));
+			Assert.Equal(OnlineContactState.NeedSynchronisation, m_aContact.State);
+			Assert.Contains("Critical 9931 Benutzerkennung oder PIN falsch. (4,1)", aDocket.Lines);
+			Assert.Null(m_aContact.Pin);
 		}
 	}
 }

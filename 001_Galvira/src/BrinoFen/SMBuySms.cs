@@ -38,7 +38,7 @@ namespace Galvira.BrinoFen
 			/* Create SMS receiver apropriate for target platform */
 			Version aVersion = Environment.OSVersion.Version;
 			
-			if(aVersion.Major == 4)
+			if(aVersion.Major == 4 || Environment.OSVersion.Platform != PlatformID.WinCE)
 			{
 				m_aSmsRecvr = _CreateSmsRecvrWM2003();
 			}

@@ -99,8 +99,9 @@ namespace Galvira.FinModel
         // A null PIN means the dialog was cancelled, and zero contacts are returned.
         if (sPin != null)
         {
+          // FST files need the user name, which their name gives (HBCI<name>); the others ignore it.
           FinAuthenticateResult aAuthRes = aSecurityMedia.Authenticate(
-            null, sPin);
+            FinSecurityMediaFST.GuessUserName(sFilename), sPin);
 
           if (aAuthRes != FinAuthenticateResult.Success)
           {

@@ -201,6 +201,9 @@ namespace Galvira.Gosub
 		{
 			base.OnLayout(e);
 			int nWidth = ClientSize.Width;
+			// Room for the vertical scroll bar, which Mono keeps inside the client area (else a
+			// horizontal one appears).
+			nWidth -= SystemInformation.VerticalScrollBarWidth;
 			int nY = AutoScrollPosition.Y + 2;
 			foreach (GosubFormItem aItem in m_vItems)
 			{

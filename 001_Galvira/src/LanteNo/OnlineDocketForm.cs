@@ -82,6 +82,9 @@ internal class OnlineDocketForm : LayoutForm, IOnlineDocket
 	
 	internal void Init(String sCaption)
 	{
+		// The script's Invoke calls may come before ShowDialog, and a closed dialog has lost its
+		// window handle (Mono).
+		if (!IsHandleCreated) CreateHandle();
 		m_nState = OnlineDocketState.Running;
 		m_nWorstIcon = OnlineDocketIcon.None;
 

@@ -33,6 +33,9 @@ internal class OnlineTracesForm : LayoutForm
 	internal OnlineTracesForm() : base(false)
 	{
 		_InitComponents();
+		// Filled here too: without a window manager (Xvfb) the form is never activated.
+		_Refill();
+		m_aCheckBox.Checked = FinApplication.Model.Options.LeaveTrace;
 	}
 
 	/// <summary>
