@@ -43,6 +43,8 @@ namespace GalviraTests
 			GosubRegistryKey.Create(GosubRegistryKey.HKEY_CURRENT_USER, m_sRegKey).Close();
 			SetApp("m_aLicense", new License(FinApplication.OEM.OemName, FinApplication.OEM.Brand));
 			SetApp("m_aViews", null);
+			// Mono's file dialog opens in the folder it used last (kept in ~/.mono/mwf_config): the test's own.
+			typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", m_sDir });
 			m_aTimer.Interval = 50;
 			m_aTimer.Tick += new EventHandler(_Tick);
 			m_aTimer.Start();
@@ -681,12 +683,30 @@ namespace GalviraTests
 		{
 			return delegate(Form f)
 			{
-				foreach (Control c in f.Controls)
-					if (c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown)
-						c.Text = sPath;
-				foreach (Control c in f.Controls)
-					if (c is Button && (c.Text.Replace("&", "") == "Open" || c.Text.Replace("&", "") == "Save"))
-						((Button)c).PerformClick();
+				// Tap again until the dialog closes, and cancel after ten seconds, so that the test fails
+				// instead of hanging.
+				Timer aRetry = new Timer();
+				int nTries = 0;
+				EventHandler aTap = delegate
+				{
+					if (!f.Visible || ++nTries > 50)
+					{
+						aRetry.Dispose();
+						if (f.Visible)
+							f.DialogResult = DialogResult.Cancel;
+						return;
+					}
+					foreach (Control c in f.Controls)
+						if (c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown)
+							c.Text = sPath;
+					foreach (Control c in f.Controls)
+						if (c is Button && (c.Text.Replace("&", "") == "Open" || c.Text.Replace("&", "") == "Save"))
+							((Button)c).PerformClick();
+				};
+				aRetry.Interval = 200;
+				aRetry.Tick += aTap;
+				aRetry.Start();
+				aTap(null, null);
 			};
 		}
 
